@@ -1,0 +1,1016 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+
+internal partial class Module1
+{
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal unsafe static extern void free(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void delete(void* p0, uint p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal unsafe static extern void delete(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_strdup", SetLastError = true)]
+    internal unsafe static extern sbyte* _strdup(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void* @new(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "memmove", SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void* memmove(void* p0, void* p1, uint p2);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "Sleep", SetLastError = true)]
+    internal static extern void Sleep(uint p0);
+
+    /// <summary>
+    /// The manager counts as initialized only when the central handle at offset 12 points to a live
+    /// central object, so a manager whose setup failed never reaches scanning or connecting.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool IsInitialized(Rsl10Manager* a)
+    {
+        // The slot holds a GCHandle in 4 bytes. If that slot has been freed and zeroed,
+        // GCHandle.FromIntPtr throws rather than returning null.
+        int c = ((CentralValue((CentralRoot*)((nint)a + 12)) != null) ? 1 : 0);
+        return (byte)c != 0;
+    }
+
+    /// <summary>
+    /// Compares two paths after making them absolute, ignoring case and trailing backslashes, so
+    /// "C:\a\" and "c:\A" are equal.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsSamePath(string p1, string p2)
+    {
+        char[] c = new char[1] { '\\' };
+        char[] s = new char[1] { '\\' };
+        return string.Compare(Path.GetFullPath(p1).TrimEnd(s), Path.GetFullPath(p2).TrimEnd(c), StringComparison.OrdinalIgnoreCase) == 0;
+    }
+
+    internal static string GetAssemblyDirectory()
+    {
+        return Path.GetDirectoryName(typeof(Rsl10Manager).Assembly.Location);
+    }
+
+    /// <summary>
+    /// Prints every key the dongle reports, then compares its "App Version" against the version
+    /// held at offset 0 of the manager.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool IsDongleCompatible(Rsl10Manager* a)
+    {
+        if (IsInitialized(a))
+        {
+            IDictionary<string, string> systemInformation = GetCentral((CentralRoot*)((nint)a + 12)).SystemInformation;
+            ICollection<string> collection = systemInformation.Keys;
+            Console.WriteLine("RSL10 Dongle Information:");
+            IEnumerator<string> enumerator = collection.GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    string key = enumerator.Current;
+                    Console.WriteLine(((("" + key) + " = ") + systemInformation[key]));
+                }
+            }
+            finally
+            {
+                if (enumerator != null)
+                {
+                    enumerator.Dispose();
+                }
+            }
+            // Until the dongle has reported its version, the check passes by default so a connect
+            // attempt is not blocked.
+            if (systemInformation.ContainsKey("App Version"))
+            {
+                // The dongle must be strictly newer. For example, dongle 1.2.0 against 1.2.0
+                // fails, and 1.2.1 against 1.2.0 passes. Version throws on a string it cannot
+                // parse.
+                return new Version(systemInformation["App Version"]).CompareTo(GetVersion((VersionRoot*)a)) > 0;
+            }
+            Console.WriteLine("RSL10 Dongle compatibility check failed, info not yet available. Returning as compatible.");
+            return true;
+        }
+        Console.WriteLine("Central not found. RSL10Dongle not initialized.");
+        return false;
+    }
+
+    /// <summary>
+    /// Starts a fresh scan. The peripheral list is replaced before the discovery handler is
+    /// attached, so results from an earlier scan are dropped and CreateAdaptor only sees devices
+    /// found since this call.
+    /// </summary>
+    internal unsafe static void StartScan(Rsl10Manager* a)
+    {
+        if (IsInitialized(a))
+        {
+            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 16);
+            GetHelper((ManagerHelperRoot*)ptr).peripheralList = new List<Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList>>();
+            GetHelper((ManagerHelperRoot*)ptr).peripheralList.Clear();
+            Rsl10Manager* ptr2 = (Rsl10Manager*)((nint)a + 12);
+            // The handler stays subscribed until StopScan removes it. Calling StartScan twice
+            // without StopScan adds it twice.
+            GetCentral((CentralRoot*)ptr2).PeripheralDiscovered += GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
+            GetCentral((CentralRoot*)ptr2).StartScan();
+            Debug.WriteLine("Scanning ...");
+        }
+    }
+
+    /// <summary>
+    /// Stops scanning and waits up to one second on a new zero-count semaphore. The handler is
+    /// detached only after that wait, so results that arrive while the scan winds down are still
+    /// collected.
+    /// </summary>
+    internal unsafe static void StopScan(Rsl10Manager* a)
+    {
+        if (IsInitialized(a))
+        {
+            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 20);
+            // A new semaphore is made on each stop so a release left over from an earlier stop
+            // cannot end this wait early.
+            SetSemaphore((SemaphoreRoot*)ptr, new SemaphoreSlim(0));
+            Debug.WriteLine("Stop scanning ...");
+            Rsl10Manager* ptr2 = (Rsl10Manager*)((nint)a + 12);
+            GetCentral((CentralRoot*)ptr2).StopScan();
+            // The one-second timeout bounds the wait. The code carries on whether or not the
+            // semaphore was released.
+            GetSemaphore((SemaphoreRoot*)ptr).Wait(1000);
+            GetCentral((CentralRoot*)ptr2).PeripheralDiscovered -= GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
+        }
+    }
+
+    /// <summary>
+    /// Builds an adaptor for the scanned device whose address string equals uuid exactly, including
+    /// case. It returns null if the manager is not initialized, if no scan has run, or if no device
+    /// matches. It sets error only for an incompatible dongle.
+    /// </summary>
+    internal unsafe static void* CreateAdaptor(Rsl10Manager* a, sbyte* uuid, BleError* error)
+    {
+        if (IsInitialized(a))
+        {
+            if (!IsDongleCompatible(a))
+            {
+                *error = BleError.IncompatibleDongle;
+                return null;
+            }
+            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 16);
+            if (!object.ReferenceEquals(HelperValue((ManagerHelperRoot*)ptr), null) && !object.ReferenceEquals(GetHelper((ManagerHelperRoot*)ptr).peripheralList, null))
+            {
+                string text = new string(uuid);
+                foreach (Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList> peripheral in GetHelper((ManagerHelperRoot*)ptr).peripheralList)
+                {
+                    global::Arendi.BleLibrary.Remote.IPeripheral item = peripheral.Item1;
+                    global::Arendi.BleLibrary.Utility.AdvertiseInfoList item2 = peripheral.Item2;
+                    if (!(item.Address.ToString() == text))
+                    {
+                        continue;
+                    }
+                    // The adaptor is 3420 bytes of native memory. BleCommunicationAdaptor_Delete
+                    // frees the same size, so the two numbers must stay equal.
+                    Rsl10Adaptor* adaptor = (Rsl10Adaptor*)@new(3420u);
+                    bool constructed = false;
+                    Rsl10Adaptor* result;
+                    try
+                    {
+                        result = (adaptor != null) ? co(adaptor, item, item2, GetCentral((CentralRoot*)((nint)a + 12)).BondManager, 0) : null;
+                        constructed = true;
+                    }
+                    finally
+                    {
+                        // If the constructor throws, the raw block is released here and the
+                        // exception propagates. The caller never sees a half-built adaptor.
+                        if (!constructed)
+                        {
+                            delete((void*)adaptor, 3420u);
+                        }
+                    }
+                    return (void*)result;
+                }
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Port names are compared without case, so "com3" matches "COM3". The manager argument is not
+    /// used.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool IsPortAvailable(Rsl10Manager* a, sbyte* portName)
+    {
+        string text = new string(portName);
+        string[] portNames = SerialPort.GetPortNames();
+        bool result = false;
+        for (int i = 0; i < portNames.Length; i++)
+        {
+            if (string.Compare(portNames[i], text, ignoreCase: true) == 0)
+            {
+                return true;
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Stores the negotiated receive and transmit lengths and derives the largest payload from the
+    /// smaller of the two and the MTU at offset 364.
+    /// </summary>
+    internal unsafe static void UpdateDataLength(Rsl10Adaptor* a, int maxRxOctets, int maxTxOctets)
+    {
+        *(int*)((nint)a + 372) = maxRxOctets;
+        *(int*)((nint)a + 368) = maxTxOctets;
+        int dataLength = ((maxRxOctets <= maxTxOctets) ? maxRxOctets : maxTxOctets);
+        // For example, with MTU 247 and data length 27, packets = 251 / 27 ≈ 9.30 and the payload
+        // is 251 − 7 = 244. With data length 251, packets = 1.0 and the payload is again 244.
+        double packets = (*(int*)((nint)a + 364) + 4.0) / (double)dataLength;
+        uint num = (uint)(dataLength * packets - 4.0 - 3.0);
+        *(int*)((nint)a + 376) = (int)num;
+        object[] array = new object[4];
+        array[0] = num;
+        array[1] = *(int*)((nint)a + 364);
+        array[2] = dataLength;
+        array[3] = packets;
+        Debug.WriteLine("MaxPayload: {0} with MTU {1} and DL {2} and packets {3}", array);
+    }
+
+    /// <summary>
+    /// Rebuilds the callback list from scratch on every call. Only characteristics with property
+    /// bit 0x10 get a callback; in GATT that bit is Notify.
+    /// </summary>
+    internal unsafe static void RegisterCharacteristicCallbacks(Rsl10Adaptor* a, global::Arendi.BleLibrary.Remote.IPeripheral device)
+    {
+        if (device == null)
+        {
+            Debug.WriteLine("Null adaptor");
+            return;
+        }
+        SetCallbackList((CharacteristicCallBackListRoot*)((nint)a + 96), new List<CharacteristicCallBack>());
+        foreach (global::Arendi.BleLibrary.Service.IService serviceL in device.ServiceList)
+        {
+            foreach (global::Arendi.BleLibrary.Service.ICharacteristic characteristic in serviceL.Characteristics)
+            {
+                if (((int)characteristic.Property & 0x10) != 0)
+                {
+                    GetCallbackList((CharacteristicCallBackListRoot*)((nint)a + 96)).Add(new CharacteristicCallBack(a, serviceL, characteristic));
+                }
+            }
+        }
+    }
+
+    internal static void LogServices(global::Arendi.BleLibrary.Remote.IPeripheral device)
+    {
+        if (device == null)
+        {
+            Debug.WriteLine("Null adaptor");
+            return;
+        }
+        foreach (global::Arendi.BleLibrary.Service.IService item in device.ServiceList)
+        {
+            Debug.WriteLine(item.ToString());
+            foreach (global::Arendi.BleLibrary.Service.ICharacteristic characteristic in item.Characteristics)
+            {
+                Debug.WriteLine("\tFound Characteristic: {0} {1}", characteristic.Uuid.ToStringUpper(), characteristic.Property.ToString());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Version 2 framing is assumed when the service whose UUID is at offset 0 contains the
+    /// characteristic whose UUID is at offset 12.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool SupportsV2(Rsl10Adaptor* a)
+    {
+        global::Arendi.BleLibrary.Service.IService service = GetPeripheral((PeripheralRoot*)((nint)a + 28)).FindService(UuidValue((UuidRoot*)a));
+        if (service == null)
+        {
+            Console.WriteLine("Unable to find service {0}", GetUuid((UuidRoot*)a).ToString());
+            // A missing service puts the adaptor into the Error state, so the Name, Identity and
+            // ManufacturingData calls afterwards return null or 0.
+            df(a, BleCommunicationAdaptorState.Error, "Unable To find service");
+            return false;
+        }
+        int num = ((service.GetCharacteristic(UuidValue((UuidRoot*)((nint)a + 12))) != null) ? 1 : 0);
+        return (byte)num != 0;
+    }
+
+    /// <summary>
+    /// Creates the one shared manager on first call. If its central fails to start, the manager is
+    /// torn down and null returned, so a later call tries again. Once created, later calls return
+    /// it regardless of comPort.
+    /// </summary>
+    internal unsafe static void* BleManager_GetRsl10SharedInstance(sbyte* comPort)
+    {
+        if (bf == null)
+        {
+            System.ResolveEventHandler handle = null;
+            cs(ref handle, "");
+            Rsl10Manager* ptr = (Rsl10Manager*)@new(32u);
+            bool ib = false;
+            Rsl10Manager* ptr2;
+            try
+            {
+                ptr2 = ((ptr != null) ? cw(ptr, handle, comPort) : null);
+                ib = true;
+            }
+            finally
+            {
+                // A throwing constructor leaves ptr2 unassigned and frees the raw 32-byte block.
+                if (!ib)
+                {
+                    delete((void*)ptr, 32u);
+                }
+            }
+            bf = (void*)ptr2;
+            if (!IsInitialized(ptr2))
+            {
+                Rsl10Manager* intPtr = (Rsl10Manager*)bf;
+                if (bf != null)
+                {
+                    cq((Rsl10Manager*)bf);
+                    delete(intPtr, 32u);
+                }
+                bf = null;
+            }
+        }
+        return bf;
+    }
+
+    internal unsafe static void BleManager_DeleteSharedInstance(void* manager)
+    {
+    }
+
+    internal unsafe static void BleManager_RegisterDelegate(void* manager, BleManagerDelegate* @delegate)
+    {
+        cz((Rsl10Manager*)manager, @delegate);
+    }
+
+    internal unsafe static void BleManager_StartScan(void* manager)
+    {
+        StartScan((Rsl10Manager*)manager);
+    }
+
+    internal unsafe static void BleManager_StopScan(void* manager)
+    {
+        StopScan((Rsl10Manager*)manager);
+    }
+
+    /// <summary>
+    /// The identity string is owned by the adaptor. It is null while the adaptor is in the Error
+    /// state.
+    /// </summary>
+    internal unsafe static sbyte* BleCommunicationAdaptor_Identity(void* adaptor)
+    {
+        if (*(int*)((nint)adaptor + 100) == (int)BleCommunicationAdaptorState.Error)
+        {
+            return null;
+        }
+        return *(sbyte**)((nint)adaptor + 36);
+    }
+
+    internal unsafe static int BleCommunicationAdaptor_Rssi(void* adaptor)
+    {
+        return dd((Rsl10Adaptor*)adaptor);
+    }
+
+    internal unsafe static sbyte* BleCommunicationAdaptor_Name(void* adaptor)
+    {
+        if (*(int*)((nint)adaptor + 100) == (int)BleCommunicationAdaptorState.Error)
+        {
+            return null;
+        }
+        return *(sbyte**)((nint)adaptor + 40);
+    }
+
+    /// <summary>
+    /// Copies at most max_n bytes of maker data from offset 48. The stored length comes from offset
+    /// 80. For example, with 10 bytes stored and max_n 4, it copies and returns 4. In the Error
+    /// state it copies nothing and returns 0.
+    /// </summary>
+    internal unsafe static uint BleCommunicationAdaptor_ManufacturingData(void* adaptor, byte* data, uint max_n)
+    {
+        uint num = max_n;
+        if (*(int*)((nint)adaptor + 100) != (int)BleCommunicationAdaptorState.Error)
+        {
+            uint num2 = (uint)(*(int*)((nint)adaptor + 80));
+            uint num3 = ((max_n <= num2) ? max_n : num2);
+            num = num3;
+            memmove(data, (void*)((nint)adaptor + 48), num);
+        }
+        else
+        {
+            num = 0u;
+        }
+        return num;
+    }
+
+    internal unsafe static BleCommunicationAdaptorState BleCommunicationAdaptor_GetState(void* adaptor)
+    {
+        return (BleCommunicationAdaptorState)(*(int*)((nint)adaptor + 100));
+    }
+
+    /// <summary>
+    /// The error text lives inside the adaptor at offset 108. It is returned only in the Error
+    /// state and stays valid only while the adaptor is alive.
+    /// </summary>
+    internal unsafe static sbyte* BleCommunicationAdaptor_GetErrorDescription(void* adaptor)
+    {
+        return ((*(int*)((nint)adaptor + 100) != (int)BleCommunicationAdaptorState.Error) ? null : ((sbyte*)((nint)adaptor + 108)));
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Connect(void* adaptor)
+    {
+        dg((Rsl10Adaptor*)adaptor);
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Disconnect(void* adaptor)
+    {
+        dj((Rsl10Adaptor*)adaptor);
+    }
+
+    internal unsafe static uint BleCommunicationAdaptor_Read(void* adaptor, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
+    {
+        return dl((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Write(void* adaptor, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
+    {
+        dm((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Receive(void* adaptor, byte* data, uint n, BleError* error)
+    {
+        dn((Rsl10Adaptor*)adaptor, data, n, error);
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Send(void* adaptor, byte cmd, byte* data, uint n, BleError* error)
+    {
+        dp((Rsl10Adaptor*)adaptor, cmd, data, n, error);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool BleCommunicationAdaptor_SupportV2(void* adaptor)
+    {
+        return SupportsV2((Rsl10Adaptor*)adaptor);
+    }
+
+    /// <summary>
+    /// This fixed frame size is reported for version 2 sends whatever the negotiated MTU is.
+    /// </summary>
+    internal unsafe static uint BleCommunicationAdaptor_Send2MTU(void* adaptor)
+    {
+        return 1020u;
+    }
+
+    internal unsafe static uint BleCommunicationAdaptor_Receive2(void* adaptor, byte* data, uint n, BleError* error)
+    {
+        return dr((Rsl10Adaptor*)adaptor, data, n, error);
+    }
+
+    internal unsafe static void BleCommunicationAdaptor_Send2(void* adaptor, byte* data, uint n, BleError* error)
+    {
+        ds((Rsl10Adaptor*)adaptor, data, n, error);
+    }
+
+    /// <summary>
+    /// Native code keeps ownership of the delegate. Only the pointer is stored, so it must outlive
+    /// the adaptor.
+    /// </summary>
+    internal unsafe static void BleCommunicationAdaptor_RegisterDelegate(void* adaptor, BleCommunicationAdaptorDelegate* @delegate)
+    {
+        *(BleCommunicationAdaptorDelegate**)((nint)adaptor + 92) = @delegate;
+    }
+
+    /// <summary>
+    /// Null is ignored. Teardown runs before the 3420-byte block is freed, because teardown reads
+    /// fields inside it.
+    /// </summary>
+    internal unsafe static void BleCommunicationAdaptor_Delete(void* adaptor)
+    {
+        if (adaptor != null)
+        {
+            de((Rsl10Adaptor*)adaptor);
+            delete(adaptor, 3420u);
+        }
+    }
+
+    /// <summary>
+    /// These accessor groups store a GCHandle in a 4-byte native slot. Alloc creates a handle with
+    /// no target, Set fills it in, and Free must run exactly once; it zeroes the slot so a later
+    /// Get throws instead of reaching a reused handle.
+    /// </summary>
+    [SecuritySafeCritical]
+    internal unsafe static ResolveEventHandler GetResolveHandler(ResolveEventHandlerRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (ResolveEventHandler)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static ResolveEventHandlerRoot* SetResolveHandler(ResolveEventHandlerRoot* a, ResolveEventHandler t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeResolveHandler(ResolveEventHandlerRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static ResolveEventHandlerRoot* AllocResolveHandler(ResolveEventHandlerRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static ManagerHelper GetHelper(ManagerHelperRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (ManagerHelper)gcHandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static ManagerHelper HelperValue(ManagerHelperRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (ManagerHelper)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static ManagerHelperRoot* SetHelper(ManagerHelperRoot* a, ManagerHelper t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeHelper(ManagerHelperRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static ManagerHelperRoot* AllocHelper(ManagerHelperRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static global::Arendi.BleLibrary.Local.ICentral GetCentral(CentralRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (global::Arendi.BleLibrary.Local.ICentral)gcHandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static global::Arendi.BleLibrary.Local.ICentral CentralValue(CentralRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (global::Arendi.BleLibrary.Local.ICentral)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static CentralRoot* SetCentral(CentralRoot* a, global::Arendi.BleLibrary.Local.ICentral t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeCentral(CentralRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static CentralRoot* AllocCentral(CentralRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static EventHandler<global::Arendi.BleLibrary.Local.PeripheralDiscoveredEventArgs> GetDiscoveredHandler(PeripheralDiscoveredHandlerRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (EventHandler<global::Arendi.BleLibrary.Local.PeripheralDiscoveredEventArgs>)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static PeripheralDiscoveredHandlerRoot* SetDiscoveredHandler(PeripheralDiscoveredHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Local.PeripheralDiscoveredEventArgs> t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeDiscoveredHandler(PeripheralDiscoveredHandlerRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static PeripheralDiscoveredHandlerRoot* AllocDiscoveredHandler(PeripheralDiscoveredHandlerRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static Version GetVersion(VersionRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (Version)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeVersion(VersionRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static EventHandler<global::Arendi.BleLibrary.Remote.DataLengthChangedEventArgs> GetDataLengthHandler(DataLengthChangedHandlerRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (EventHandler<global::Arendi.BleLibrary.Remote.DataLengthChangedEventArgs>)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static DataLengthChangedHandlerRoot* SetDataLengthHandler(DataLengthChangedHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Remote.DataLengthChangedEventArgs> t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeDataLengthHandler(DataLengthChangedHandlerRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static DataLengthChangedHandlerRoot* AllocDataLengthHandler(DataLengthChangedHandlerRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static EventHandler<global::Arendi.BleLibrary.Remote.AttMtuChangedEventArgs> GetAttMtuHandler(AttMtuChangedHandlerRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (EventHandler<global::Arendi.BleLibrary.Remote.AttMtuChangedEventArgs>)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static AttMtuChangedHandlerRoot* SetAttMtuHandler(AttMtuChangedHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Remote.AttMtuChangedEventArgs> t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeAttMtuHandler(AttMtuChangedHandlerRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static AttMtuChangedHandlerRoot* AllocAttMtuHandler(AttMtuChangedHandlerRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeObjectHandle(ObjectRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static ObjectRoot* AllocObjectHandle(ObjectRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static List<CharacteristicCallBack> GetCallbackList(CharacteristicCallBackListRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (List<CharacteristicCallBack>)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static CharacteristicCallBackListRoot* SetCallbackList(CharacteristicCallBackListRoot* a, List<CharacteristicCallBack> t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeCallbackList(CharacteristicCallBackListRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static CharacteristicCallBackListRoot* AllocCallbackList(CharacteristicCallBackListRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static SemaphoreSlim GetSemaphore(SemaphoreRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (SemaphoreSlim)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static SemaphoreRoot* SetSemaphore(SemaphoreRoot* a, SemaphoreSlim t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeSemaphore(SemaphoreRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static SemaphoreRoot* AllocSemaphore(SemaphoreRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static AdaptorCallBacks GetAdaptorCallBacks(AdaptorCallBacksRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (AdaptorCallBacks)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static AdaptorCallBacksRoot* SetAdaptorCallBacks(AdaptorCallBacksRoot* a, AdaptorCallBacks t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeAdaptorCallBacks(AdaptorCallBacksRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static AdaptorCallBacksRoot* AllocAdaptorCallBacks(AdaptorCallBacksRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static BondManagerRoot* SetBondManager(BondManagerRoot* a, global::Arendi.BleLibrary.Local.IBondManager t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeBondManager(BondManagerRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static BondManagerRoot* AllocBondManager(BondManagerRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static global::Arendi.BleLibrary.Remote.IPeripheral GetPeripheral(PeripheralRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (global::Arendi.BleLibrary.Remote.IPeripheral)gcHandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static global::Arendi.BleLibrary.Remote.IPeripheral PeripheralValue(PeripheralRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (global::Arendi.BleLibrary.Remote.IPeripheral)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static PeripheralRoot* SetPeripheral(PeripheralRoot* a, global::Arendi.BleLibrary.Remote.IPeripheral t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreePeripheral(PeripheralRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static PeripheralRoot* AllocPeripheral(PeripheralRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static string GetString(StringRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (string)gcHandle.Target;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static StringRoot* SetString(StringRoot* a, string t)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gCHandle.Target = t;
+        return a;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeString(StringRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static StringRoot* AllocString(StringRoot* a)
+    {
+        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        return a;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static Arendi.BleLibrary.Uuid GetUuid(UuidRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (Arendi.BleLibrary.Uuid)gcHandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static Arendi.BleLibrary.Uuid UuidValue(UuidRoot* a)
+    {
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        return (Arendi.BleLibrary.Uuid)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeUuid(UuidRoot* a)
+    {
+        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
+        *(int*)a = 0;
+    }
+
+    /// <summary>
+    /// The position field starts at 1 because the first byte of a COBS block is the code byte, not
+    /// data. The count field at 12 and the code byte at 16 start at zero.
+    /// </summary>
+    internal unsafe static void cobs_init(cobs_t* c, void* buf, uint n)
+    {
+        *(void**)c = buf;
+        *(int*)((nint)c + 4) = (int)n;
+        *(cobs_error_e*)((nint)c + 20) = cobs_error_e.COBS_OK;
+        *(int*)((nint)c + 12) = 0;
+        *(int*)((nint)c + 8) = 1;
+        *(sbyte*)((nint)c + 16) = 0;
+    }
+
+    internal unsafe static cobs_error_e cobs_error(cobs_t* c)
+    {
+        return (cobs_error_e)(*(int*)((nint)c + 20));
+    }
+
+    /// <summary>
+    /// Decoding is complete only when the bytes seen since the last code byte equal that code minus
+    /// one. For example, code 4 needs exactly 3 data bytes after it. Any error returns 0 rather
+    /// than a partial length.
+    /// </summary>
+    internal unsafe static uint cobs_dec_finish(cobs_t* c)
+    {
+        uint num = (uint)(*(int*)((nint)c + 12));
+        if ((int)num - *(int*)((nint)c + 8) != *(byte*)((nint)c + 16) - 1)
+        {
+            *(cobs_error_e*)((nint)c + 20) = cobs_error_e.COBS_ERROR_INCOMPLETE;
+        }
+        uint result;
+        if (*(int*)((nint)c + 20) != 0)
+        {
+            result = 0u;
+        }
+        else
+        {
+            result = num;
+        }
+        return result;
+    }
+}
