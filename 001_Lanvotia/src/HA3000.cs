@@ -19,6 +19,10 @@ namespace Lanvotia
     internal class HA3000
     {
         public SoundDesigner.Samples.ProductManager my_pm = null;
+        /// <summary>
+        /// The last background read or write that was started, so a caller can wait for it.
+        /// </summary>
+        public Task last_task = null;
         public HAMemory[] arr_mems = new HAMemory[8];
         public HAMemory sysmem = new HAMemory();
         public string[] arr_mems_note = new string[8];
@@ -240,18 +244,7 @@ namespace Lanvotia
 
             jh_close();
             if (my_pm == null)
-            {
-                my_pm = new SoundDesigner.Samples.ProductManager();
-                string libfilename = Lanvotia.Properties.Settings.Default.libname + ".library";
-                this.my_pm.Initialize(libfilename, 0, null, SoundDesigner.Samples.Constants.Programmer);
-                SDLib.IProduct test_tmp_pt = this.my_pm.getProduct();
-                this.total_audiomemories = test_tmp_pt.Memories.Count;
-                this.disp_prod_name = this.my_pm.pd_desc;
-                this.lib_id = this.my_pm.pd_libid;
-                this.product_id = this.my_pm.pd_prodid;
-
-
-            }
+                load_product();
 
             for (int i = 0; i < 8; i++)
             {
@@ -350,13 +343,34 @@ namespace Lanvotia
             }
         }
 
+        /// <summary>
+        /// This opens the programmer on Ear, first making a product manager again when jh_close
+        /// has released it.
+        /// </summary>
         public void jh_open()
         {
             if (m_LastOp != OP_STATE.OP_CLOSE)
                 return;
 
+            if (my_pm == null)
+                load_product();
+            if (my_pm.open_port(this.Ear))
+                m_LastOp = OP_STATE.OP_OPEN;
+        }
 
-
+        /// <summary>
+        /// This creates the product manager on the library named in settings.
+        /// </summary>
+        private void load_product()
+        {
+                my_pm = new SoundDesigner.Samples.ProductManager();
+                string libfilename = Lanvotia.Properties.Settings.Default.libname + ".library";
+                this.my_pm.Initialize(libfilename, 0, null, SoundDesigner.Samples.Constants.Programmer);
+                SDLib.IProduct test_tmp_pt = this.my_pm.getProduct();
+                this.total_audiomemories = test_tmp_pt.Memories.Count;
+                this.disp_prod_name = this.my_pm.pd_desc;
+                this.lib_id = this.my_pm.pd_libid;
+                this.product_id = this.my_pm.pd_prodid;
         }
 
         public void jh_whichchip()
@@ -364,7 +378,12 @@ namespace Lanvotia
             if (m_LastOp != OP_STATE.OP_OPEN)
                 return;
 
-
+            string chip = my_pm.which_chip(this.Ear);
+            if (chip != null)
+            {
+                disp_hybridname = chip;
+                m_LastOp = OP_STATE.OP_WHICHCHIP;
+            }
         }
 
         public void jh_init()
@@ -372,6 +391,8 @@ namespace Lanvotia
             if (m_LastOp != OP_STATE.OP_WHICHCHIP)
                 return;
 
+            if (my_pm.init_device(this.Ear))
+                m_LastOp = OP_STATE.OP_INIT;
         }
         public void reinit_sys()
         {
@@ -391,7 +412,7 @@ namespace Lanvotia
             {
                 SDLib.IProduct p = my_pm.getProduct();
                 p.CurrentMemory = mem_idx;
-                Task task = Task.Factory.StartNew(async () =>
+                last_task = Task.Factory.StartNew(async () =>
                 {
                     MainWindow.pTopWindow.update_statusbar(2, "准备读取应用程序:" + mem_idx.ToString());
 
@@ -404,16 +425,44 @@ namespace Lanvotia
                     MainWindow.pTopWindow.update_statusbar(2, "完成读取应用程序:" + mem_idx.ToString());
 
 
-                });
+                }).Unwrap();
 
 
             }
         }
 
+        /// <summary>
+        /// This reads back the 512-byte block jh_burnscratch writes: the serial from the first 32
+        /// bytes, and the audiogram when its markers frame the struct. Bytes go back through
+        /// sbyte, so the unset -99 returns as -99.
+        /// </summary>
         public void jh_readscratch()
         {
             if (m_LastOp != OP_STATE.OP_INIT)
                 return;
+
+            try
+            {
+                my_pm.init_manufacturing(this.Ear);
+                Byte[] data_read = my_pm.getManufacturing().ReadManufacturerData(0, 512);
+                this.disp_serial = System.Text.Encoding.Default.GetString(data_read, 0, 32).TrimEnd('\0');
+
+                int sz_agsca = Marshal.SizeOf(typeof(Scratch_ag));
+                if (data_read[33] == 0x73 && data_read[34] == 0x74 && data_read[sz_agsca + 35] == 0x73 && data_read[sz_agsca + 36] == 0x74)
+                {
+                    scratch_aginfo = Convertstruct.ByteToStructure<Scratch_ag>(data_read, 35);
+                    for (int i = 0; i < 13; i++)
+                    {
+                        arr_ag_acs[i] = (sbyte)scratch_aginfo.arr_ac[i];
+                        arr_ag_bcs[i] = (sbyte)scratch_aginfo.arr_bc[i];
+                        arr_ag_ucls[i] = (sbyte)scratch_aginfo.arr_uc[i];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex.Message);
+            }
         }
 
         /// <summary>
@@ -778,10 +827,10 @@ namespace Lanvotia
             if (my_pm.IsConnected)
             {
 
-                Task task = Task.Factory.StartNew(async () =>
+                last_task = Task.Factory.StartNew(async () =>
                 {
                     await my_pm.WriteParametersAsync(this.Ear, mem_idx, SoundDesigner.Samples.ProductManager.ReadWriteMode.RAM, null);
-                });
+                }).Unwrap();
             }
         }
         public void jh_burnone(int mem_idx)
@@ -789,10 +838,10 @@ namespace Lanvotia
             if (my_pm.IsConnected)
             {
 
-                Task task = Task.Factory.StartNew(async () =>
+                last_task = Task.Factory.StartNew(async () =>
                 {
                     await my_pm.WriteParametersAsync(this.Ear, mem_idx, SoundDesigner.Samples.ProductManager.ReadWriteMode.NVM, null);
-                });
+                }).Unwrap();
             }
         }
         /// <summary>
@@ -811,7 +860,10 @@ namespace Lanvotia
         public void jh_readall()
         {
             int mem_num = this.total_audiomemories;
-
+            for (int i = 0; i < mem_num; i++)
+            {
+                jh_readone(i);
+            }
         }
 
         public void jh_switchactive(int mem_idx)

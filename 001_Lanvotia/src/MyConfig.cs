@@ -11,7 +11,6 @@ using System.Diagnostics;
 
 using DevComponents.DotNetBar;
 using DevComponents.DotNetBar.Controls;
-using DevComponents.DotNetBar.SuperGrid;
 
 using SDLib;
 
