@@ -27,11 +27,13 @@ internal partial class Module1
     internal extern static unsafe void free(void* p0);
 
 
+    [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static unsafe void delete(void* p0, uint p1);
 
 
+    [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static unsafe void delete(void* p0);
@@ -43,6 +45,7 @@ internal partial class Module1
     internal extern static unsafe sbyte* _strdup(sbyte* p0);
 
 
+    [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static unsafe void* @new(uint p0);
@@ -98,6 +101,7 @@ internal partial class Module1
           {
             Console.WriteLine("Noahlink bonding device ...");
             DeviceIdentity deviceIdentity = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).SecurityManager.PerformBonding("");
+            Module1.SaveDeviceIdentity(Module1.GetBleDevice((BleDeviceRoot*)((byte*)a + 72L)), deviceIdentity);
           }
           connecting = false;
           Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Connected, (sbyte*)null);
@@ -367,6 +371,9 @@ internal partial class Module1
     }
 
 
+    // Kept out of its callers: inlined into GetSharedInstance, it would make Mono load the dongle
+    // library before InstallAssemblyResolver could point it at the driver folder.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ManagerIsOpen(Manager* a)
     {
@@ -562,7 +569,7 @@ internal partial class Module1
 
     internal static unsafe sbyte* BleNoahLinkCommunicationAdaptor_Name(void* adaptor)
     {
-      return *(int*)((byte*)adaptor + 96L) == 4 ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 24L);
+      return *(int*)((byte*)adaptor + 96L) == 4 ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 3384L);
     }
 
 
@@ -583,7 +590,7 @@ internal partial class Module1
 
     internal static unsafe BleCommunicationAdaptorState BleNoahLinkCommunicationAdaptor_GetState(void* adaptor)
     {
-      return (BleCommunicationAdaptorState)*(int*)((byte*)adaptor + 96L);
+      return (BleCommunicationAdaptorState)(*(int*)((byte*)adaptor + 96L));
     }
 
 
@@ -659,7 +666,7 @@ internal partial class Module1
 
     internal static unsafe void BleNoahLinkCommunicationAdaptor_RegisterDelegate(void* adaptor, BleCommunicationAdaptorDelegate* @delegate)
     {
-      *(int*)((byte*)adaptor + 88L) = (int)@delegate;
+      *(BleCommunicationAdaptorDelegate**)((byte*)adaptor + 3376L) = @delegate;
     }
 
 
@@ -1099,25 +1106,9 @@ internal partial class Module1
     }
 
 
-    /// <summary>
-    /// Prepares a decoder over a caller-owned buffer of n bytes; the position starts at 1 and the
-    /// code byte at 0, so cobs_dec_finish on an untouched state compares 1 − 1 with −1 and reports
-    /// error 2.
-    /// </summary>
-    internal static unsafe void cobs_init(cobs_t* c, void* buf, uint n)
-    {
-      *(int*)((byte*)c + 0L) = (int)buf;
-      *(int*)((byte*)c + 4L) = (int)n;
-      *(int*)((byte*)c + 20L) = 0;
-      *(int*)((byte*)c + 12L) = 0;
-      *(int*)((byte*)c + 8L) = 1;
-      *(sbyte*)((byte*)c + 16L) = 0;
-    }
-
-
     internal static unsafe cobs_error_e cobs_error(cobs_t* c)
     {
-      return (cobs_error_e)*(int*)((byte*)c + 20L);
+      return (cobs_error_e)(*(int*)((byte*)c + 20L));
     }
 
 

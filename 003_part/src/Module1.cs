@@ -10,38 +10,6 @@ using System.Threading;
 
 internal partial class Module1
 {
-    [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal unsafe static extern void free(void* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void delete(void* p0, uint p1);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void delete(void* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_strdup", SetLastError = true)]
-    internal unsafe static extern sbyte* _strdup(sbyte* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* @new(uint p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "memmove", SetLastError = true)]
-    [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* memmove(void* p0, void* p1, uint p2);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "Sleep", SetLastError = true)]
-    internal static extern void Sleep(uint p0);
-
     /// <summary>
     /// The manager counts as initialized only when the central handle at offset 12 points to a live
     /// central object, so a manager whose setup failed never reaches scanning or connecting.
@@ -244,7 +212,7 @@ internal partial class Module1
         // For example, with MTU 247 and data length 27, packets = 251 / 27 ≈ 9.30 and the payload
         // is 251 − 7 = 244. With data length 251, packets = 1.0 and the payload is again 244.
         double packets = (*(int*)((nint)a + 364) + 4.0) / (double)dataLength;
-        uint num = (uint)(dataLength * packets - 4.0 - 3.0);
+        uint num = (uint)Math.Round(dataLength * packets - 4.0 - 3.0);
         *(int*)((nint)a + 376) = (int)num;
         object[] array = new object[4];
         array[0] = num;
@@ -305,7 +273,7 @@ internal partial class Module1
         global::Arendi.BleLibrary.Service.IService service = GetPeripheral((PeripheralRoot*)((nint)a + 28)).FindService(UuidValue((UuidRoot*)a));
         if (service == null)
         {
-            Console.WriteLine("Unable to find service {0}", GetUuid((UuidRoot*)a).ToString());
+            Console.WriteLine("Unable to find service {0}", UuidValue((UuidRoot*)a).ToString());
             // A missing service puts the adaptor into the Error state, so the Name, Identity and
             // ManufacturingData calls afterwards return null or 0.
             df(a, BleCommunicationAdaptorState.Error, "Unable To find service");
@@ -325,7 +293,7 @@ internal partial class Module1
         if (bf == null)
         {
             System.ResolveEventHandler handle = null;
-            cs(ref handle, "");
+            InstallAssemblyResolver(ref handle, "");
             Rsl10Manager* ptr = (Rsl10Manager*)@new(32u);
             bool ib = false;
             Rsl10Manager* ptr2;
@@ -400,7 +368,7 @@ internal partial class Module1
         {
             return null;
         }
-        return *(sbyte**)((nint)adaptor + 40);
+        return *(sbyte**)((nint)adaptor + 3412);
     }
 
     /// <summary>
@@ -499,7 +467,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void BleCommunicationAdaptor_RegisterDelegate(void* adaptor, BleCommunicationAdaptorDelegate* @delegate)
     {
-        *(BleCommunicationAdaptorDelegate**)((nint)adaptor + 92) = @delegate;
+        *(BleCommunicationAdaptorDelegate**)((nint)adaptor + 3404) = @delegate;
     }
 
     /// <summary>
@@ -789,70 +757,6 @@ internal partial class Module1
         return a;
     }
 
-    [SecuritySafeCritical]
-    internal unsafe static SemaphoreSlim GetSemaphore(SemaphoreRoot* a)
-    {
-        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        return (SemaphoreSlim)gcHandle.Target;
-    }
-
-    [DebuggerStepThrough]
-    [SecurityCritical]
-    internal unsafe static SemaphoreRoot* SetSemaphore(SemaphoreRoot* a, SemaphoreSlim t)
-    {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
-        return a;
-    }
-
-    [SecurityCritical]
-    [DebuggerStepThrough]
-    internal unsafe static void FreeSemaphore(SemaphoreRoot* a)
-    {
-        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
-        *(int*)a = 0;
-    }
-
-    [SecuritySafeCritical]
-    [DebuggerStepThrough]
-    internal unsafe static SemaphoreRoot* AllocSemaphore(SemaphoreRoot* a)
-    {
-        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
-        return a;
-    }
-
-    [SecuritySafeCritical]
-    internal unsafe static AdaptorCallBacks GetAdaptorCallBacks(AdaptorCallBacksRoot* a)
-    {
-        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        return (AdaptorCallBacks)gcHandle.Target;
-    }
-
-    [SecurityCritical]
-    [DebuggerStepThrough]
-    internal unsafe static AdaptorCallBacksRoot* SetAdaptorCallBacks(AdaptorCallBacksRoot* a, AdaptorCallBacks t)
-    {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
-        return a;
-    }
-
-    [DebuggerStepThrough]
-    [SecurityCritical]
-    internal unsafe static void FreeAdaptorCallBacks(AdaptorCallBacksRoot* a)
-    {
-        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
-        *(int*)a = 0;
-    }
-
-    [DebuggerStepThrough]
-    [SecuritySafeCritical]
-    internal unsafe static AdaptorCallBacksRoot* AllocAdaptorCallBacks(AdaptorCallBacksRoot* a)
-    {
-        *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
-        return a;
-    }
-
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static BondManagerRoot* SetBondManager(BondManagerRoot* a, global::Arendi.BleLibrary.Local.IBondManager t)
@@ -950,25 +854,10 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Arendi.BleLibrary.Uuid GetUuid(UuidRoot* a)
-    {
-        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        return (Arendi.BleLibrary.Uuid)gcHandle.Target;
-    }
-
-    [SecuritySafeCritical]
     internal unsafe static Arendi.BleLibrary.Uuid UuidValue(UuidRoot* a)
     {
         GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
         return (Arendi.BleLibrary.Uuid)gcHandle.Target;
-    }
-
-    [DebuggerStepThrough]
-    [SecurityCritical]
-    internal unsafe static void FreeUuid(UuidRoot* a)
-    {
-        GCHandle.FromIntPtr(new IntPtr(*(int*)a)).Free();
-        *(int*)a = 0;
     }
 
     /// <summary>
@@ -978,39 +867,10 @@ internal partial class Module1
     internal unsafe static void cobs_init(cobs_t* c, void* buf, uint n)
     {
         *(void**)c = buf;
-        *(int*)((nint)c + 4) = (int)n;
+        *(int*)((nint)c + 24) = (int)n;
         *(cobs_error_e*)((nint)c + 20) = cobs_error_e.COBS_OK;
         *(int*)((nint)c + 12) = 0;
         *(int*)((nint)c + 8) = 1;
         *(sbyte*)((nint)c + 16) = 0;
-    }
-
-    internal unsafe static cobs_error_e cobs_error(cobs_t* c)
-    {
-        return (cobs_error_e)(*(int*)((nint)c + 20));
-    }
-
-    /// <summary>
-    /// Decoding is complete only when the bytes seen since the last code byte equal that code minus
-    /// one. For example, code 4 needs exactly 3 data bytes after it. Any error returns 0 rather
-    /// than a partial length.
-    /// </summary>
-    internal unsafe static uint cobs_dec_finish(cobs_t* c)
-    {
-        uint num = (uint)(*(int*)((nint)c + 12));
-        if ((int)num - *(int*)((nint)c + 8) != *(byte*)((nint)c + 16) - 1)
-        {
-            *(cobs_error_e*)((nint)c + 20) = cobs_error_e.COBS_ERROR_INCOMPLETE;
-        }
-        uint result;
-        if (*(int*)((nint)c + 20) != 0)
-        {
-            result = 0u;
-        }
-        else
-        {
-            result = num;
-        }
-        return result;
     }
 }

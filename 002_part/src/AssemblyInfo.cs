@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("BleBridgeExample")]
+[assembly: InternalsVisibleTo("BleBridge.Tests")]
