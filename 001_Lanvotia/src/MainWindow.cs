@@ -149,6 +149,7 @@ namespace Lanvotia
             MyConfig.current_graphtype = graphtype;
             MyConfig.createFrPanel(chart1, MyConfig.current_earid);
             chart1.Invalidate();
+            refresh_paramctls();
         }
 
         private void menu_graph_output_Click(object sender, EventArgs e)
@@ -171,14 +172,16 @@ namespace Lanvotia
             HA3000 ear = MyConfig.m_ear[MyConfig.current_earid];
             IProgress<string> progress = new Progress<string>(s => update_statusbar(2, s));
             await Task.Run(() => ear.autofit_fig6_async(progress));
-            update_statusbar(2, "自动适配完成");
             show_graph(MyConfig.current_graphtype);
-            refresh_paramctls();
+            update_statusbar(2, "自动适配完成");
         }
 
         private void menu_register_Click(object sender, EventArgs e)
         {
-            new form_register().ShowDialog(this);
+            using (form_register form = new form_register())
+            {
+                form.ShowDialog(this);
+            }
         }
     }
 }

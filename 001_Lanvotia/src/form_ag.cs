@@ -64,7 +64,10 @@ namespace Lanvotia
 
         private void btn_puretone_Click(object sender, EventArgs e)
         {
-            new form_puretone { earid = earid }.ShowDialog(this);
+            using (form_puretone form = new form_puretone { earid = earid })
+            {
+                form.ShowDialog(this);
+            }
         }
 
         private void form_ag_FormClosed(object sender, FormClosedEventArgs e)

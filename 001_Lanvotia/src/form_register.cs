@@ -73,6 +73,20 @@ namespace Lanvotia
            
         }
 
+        /// <summary>
+        /// Mono's controls do not hand shortcut keys to their ContextMenuStrip, so the verify
+        /// button's hidden menu item gets its shortcut here.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (button_verify.Focused && keyData == CALC.ShortcutKeys)
+            {
+                CALC.PerformClick();
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void CALC_Click(object sender, EventArgs e)
         {
             tb_machineid.ReadOnly = false;

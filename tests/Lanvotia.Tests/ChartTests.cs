@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Lanvotia;
 using Xunit;
@@ -16,16 +17,6 @@ namespace Lanvotia.Tests
         public ChartTests(AppFixture app)
         {
             this.app = app;
-        }
-
-        private class list_progress : IProgress<string>
-        {
-            public List<string> steps = new List<string>();
-
-            public void Report(string value)
-            {
-                steps.Add(value);
-            }
         }
 
         private static HA3000 detect_with_audiogram()
@@ -122,15 +113,18 @@ namespace Lanvotia.Tests
         }
 
         [Fact]
-        public void autofit_reports_its_steps_and_brings_the_65_db_curve_nearer_its_target()
+        public void autofit_entry_reports_its_steps_and_brings_the_65_db_curve_nearer_its_target()
         {
             app.ui(() =>
             {
                 HA3000 ear = detect_with_audiogram();
                 double before = distance_at_65(ear);
-                list_progress progress = new list_progress();
-                ear.autofit_fig6_async(progress).Wait();
-                Assert.Equal(new[] { "步骤1...", "步骤2...", "步骤3...", "步骤4..." }, progress.steps.Where(s => s.StartsWith("步骤")));
+                List<string> steps = new List<string>();
+                ToolStripItem panel = AppFixture.find<StatusStrip>(app.window, "statusStrip1").Items[2];
+                panel.TextChanged += (s, e) => steps.Add(panel.Text);
+                app.menu("menu_autofit");
+                Assert.True(AppFixture.wait(() => panel.Text == "自动适配完成"));
+                Assert.Equal(new[] { "步骤1...", "步骤2...", "步骤3...", "步骤4..." }, steps.Where(s => s.StartsWith("步骤")));
                 Assert.True(distance_at_65(ear) < before, "before " + before + ", after " + distance_at_65(ear));
             });
         }

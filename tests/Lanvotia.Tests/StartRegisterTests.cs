@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Lanvotia;
 using Xunit;
@@ -69,7 +70,11 @@ namespace Lanvotia.Tests
                 Assert.Equal(settings.expiredate, AppFixture.find<TextBox>(form, "tb_expiredate").Text);
 
                 AppFixture.find<ComboBox>(form, "cb_rolelist").SelectedIndex = 1;
-                ((ToolStripMenuItem)form.Controls.Find("button_verify", true)[0].ContextMenuStrip.Items[0]).PerformClick();
+                AppFixture.find<Button>(form, "button_verify").Focus();
+                Message msg = new Message();
+                object[] args = { msg, Keys.Control | Keys.Alt | Keys.U };
+                Assert.True((bool)typeof(form_register).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args));
+                Assert.True(AppFixture.find<Button>(form, "button1").Visible);
                 AppFixture.click(form, "button1");
                 string license = AppFixture.find<TextBox>(form, "tb_license").Text;
                 Assert.Equal("许可证已经保存", AppFixture.run_closing_messagebox(() => AppFixture.click(form, "button_verify")));
