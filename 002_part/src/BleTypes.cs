@@ -117,6 +117,27 @@ internal partial class Module1
         }
     }
 
+    /// <summary>The command byte followed by the n data bytes, as one packet.</summary>
+    internal static unsafe byte[] command_packet(byte cmd, byte* data, uint n)
+    {
+        byte[] packet = new byte[n + 1];
+        packet[0] = cmd;
+        if (n > 0U)
+            Marshal.Copy((IntPtr)data, packet, 1, (int)n);
+        return packet;
+    }
+
+    /// <summary>The bytes cut into pieces of at most payload bytes, for writes of the max payload.</summary>
+    internal static IEnumerable<byte[]> pieces(byte[] bytes, int payload)
+    {
+        for (int at = 0; at < bytes.Length; at += payload)
+        {
+            byte[] piece = new byte[Math.Min(payload, bytes.Length - at)];
+            Array.Copy(bytes, at, piece, 0, piece.Length);
+            yield return piece;
+        }
+    }
+
     /// <summary>Encodes n bytes as one COBS frame, ending with its 0 delimiter.</summary>
     internal static unsafe byte[] cobs_encode(byte* data, uint n)
     {

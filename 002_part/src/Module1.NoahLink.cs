@@ -222,11 +222,7 @@ internal partial class Module1
         try
         {
             ICharacteristic characteristic = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Services[Module1.GetUuid((UuidRoot*)a)].Characteristics[Module1.GetUuid((UuidRoot*)((byte*)a + 8L))];
-            byte[] packet = new byte[n + 1];
-            packet[0] = cmd;
-            if (n > 0U)
-                Marshal.Copy((IntPtr)data, packet, 1, (int)n);
-            characteristic.WriteValue(packet);
+            characteristic.WriteValue(Module1.command_packet(cmd, data, n));
             *(int*)error = 0;
         }
         catch (Exception)
@@ -244,14 +240,8 @@ internal partial class Module1
         try
         {
             ICharacteristic characteristic = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Services[Module1.GetUuid((UuidRoot*)a)].Characteristics[Module1.GetUuid((UuidRoot*)((byte*)a + 12L))];
-            byte[] frame = Module1.cobs_encode(data, n);
-            int payload = *(int*)((byte*)a + 356L);
-            for (int at = 0; at < frame.Length; at += payload)
-            {
-                byte[] piece = new byte[Math.Min(payload, frame.Length - at)];
-                Array.Copy(frame, at, piece, 0, piece.Length);
+            foreach (byte[] piece in Module1.pieces(Module1.cobs_encode(data, n), *(int*)((byte*)a + 356L)))
                 characteristic.WriteValue(piece);
-            }
             *(int*)error = 0;
         }
         catch (Exception)

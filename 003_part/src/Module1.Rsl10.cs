@@ -305,9 +305,8 @@ internal partial class Module1
     /// <summary>Writes the bytes in pieces of at most the max payload.</summary>
     static unsafe void WritePieces(Rsl10Adaptor* a, ICharacteristic characteristic, byte[] bytes)
     {
-        int payload = *(int*)((nint)a + 376);
-        for (int at = 0; at < bytes.Length; at += payload)
-            characteristic.Write(bytes.Skip(at).Take(payload).ToArray());
+        foreach (byte[] piece in pieces(bytes, *(int*)((nint)a + 376)))
+            characteristic.Write(piece);
     }
 
     /// <summary>Reads a characteristic; copies at most n bytes and returns how many.</summary>
@@ -388,11 +387,7 @@ internal partial class Module1
             return;
         try
         {
-            byte[] bytes = new byte[n + 1];
-            bytes[0] = cmd;
-            if (n > 0u)
-                Marshal.Copy((IntPtr)data, bytes, 1, (int)n);
-            WritePieces(a, HaCharacteristic(a, 8), bytes);
+            WritePieces(a, HaCharacteristic(a, 8), command_packet(cmd, data, n));
             *error = BleError.Ok;
         }
         catch (Exception)
