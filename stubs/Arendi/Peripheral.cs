@@ -105,7 +105,6 @@ namespace Arendi.BleLibrary.Remote
         {
             CheckLink(false);
             ServiceList.Clear();
-            ServiceList.Add(new GattService(new Uuid("00001800" + Base), new Characteristic(this, new Uuid("00002a00" + Base), Property.Read, Encoding.ASCII.GetBytes(name))));
             ServiceList.Add(new GattService(HaService, new Characteristic(this, Response, Property.Read | Property.Notify),
                 new Characteristic(this, Command, Property.Write | Property.WriteWithoutResponse),
                 new Characteristic(this, Frames, Property.Read | Property.Write | Property.Notify)));

@@ -38,8 +38,6 @@ namespace Nibelung.CPD.Device
 
     public class DisconnectEventArgs : EventArgs
     {
-        public DisconnectEventArgs(int reason) { Reason = reason; }
-        public int Reason { get; }
     }
 
     public class PacketLengthUpdateEventArgs : EventArgs
@@ -102,7 +100,7 @@ namespace Nibelung.CPD.Device
         {
             require_link();
             LinkLost();
-            OnDisconnect?.Invoke(this, new DisconnectEventArgs(0x16));
+            OnDisconnect?.Invoke(this, new DisconnectEventArgs());
         }
 
         internal void LinkLost()
