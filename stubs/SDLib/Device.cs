@@ -1,5 +1,6 @@
 // Stand-in for the hearing aid on a programmer port, as SDLib reaches it: open, chip, initialise,
-// NVM and RAM values per memory, the 512-byte manufacturer data block and the tone generator.
+// NVM and RAM values per memory, the 512-byte manufacturer data block (its serial number in the
+// first 32 bytes, as the maker writes it) and the tone generator.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +20,6 @@ namespace SDLib
         public string Chip = "E7160";
         public bool IsOpen { get; private set; }
         public bool Initialized { get; private set; }
-        public string Programmer { get; private set; }
         public bool Modeling { get; private set; }
         public bool TonePlaying { get; private set; }
         public int ToneFrequency { get; private set; }
@@ -28,14 +28,17 @@ namespace SDLib
         Dictionary<int, int[]> nvm, ram;
         readonly byte[] manufacturer_data = new byte[512];
 
-        Device(CommunicationPort port) { Port = port; }
+        Device(CommunicationPort port)
+        {
+            Port = port;
+            System.Text.Encoding.ASCII.GetBytes("E7160-" + port + "-0001").CopyTo(manufacturer_data, 0);
+        }
 
         /// <summary>Opens the port through the named programmer; false when no device is present.</summary>
         public bool Open(string programmer)
         {
             if (!Present)
                 return false;
-            Programmer = programmer;
             IsOpen = true;
             return true;
         }

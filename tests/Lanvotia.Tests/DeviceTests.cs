@@ -27,7 +27,7 @@ namespace Lanvotia.Tests
                 app.menu("menu_detect_right");
                 HA3000 ear = MyConfig.m_ear[1];
                 Assert.Equal(OP_STATE.OP_INIT, ear.m_LastOp);
-                Assert.Contains("已连接", AppFixture.find<Label>(app.window, "label_right").Text);
+                Assert.Contains("序列号: E7160-Right-0001  已连接", AppFixture.find<Label>(app.window, "label_right").Text);
 
                 IParameter gain = ear.get_parameter_ha(0, "X_LIM_TargetGain_dB");
                 Slider slider = AppFixture.find<Slider>(app.window, "slider_limgain");
