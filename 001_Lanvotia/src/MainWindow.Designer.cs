@@ -208,6 +208,7 @@ namespace Lanvotia
             this.slider_limgain.Name = "slider_limgain";
             this.slider_limgain.Size = new System.Drawing.Size(200, 51);
             this.slider_limgain.Text = "";
+            this.slider_limgain.ValueChanged += new System.EventHandler(this.slider_limgain_ValueChanged);
             // 
             // label_eqenable
             // 
@@ -222,6 +223,7 @@ namespace Lanvotia
             this.cb_eqenable.Location = new System.Drawing.Point(130, 180);
             this.cb_eqenable.Name = "cb_eqenable";
             this.cb_eqenable.Size = new System.Drawing.Size(160, 26);
+            this.cb_eqenable.SelectedIndexChanged += new System.EventHandler(this.cb_eqenable_SelectedIndexChanged);
             // 
             // label_wdrc
             // 
@@ -235,6 +237,7 @@ namespace Lanvotia
             this.switch_wdrc.Location = new System.Drawing.Point(130, 228);
             this.switch_wdrc.Name = "switch_wdrc";
             this.switch_wdrc.Size = new System.Drawing.Size(100, 30);
+            this.switch_wdrc.ValueChanged += new System.EventHandler(this.switch_wdrc_ValueChanged);
             // 
             // flow_eq
             // 

@@ -11,6 +11,9 @@ namespace Lanvotia
     {
         public static MainWindow pTopWindow = null;
 
+        /// <summary>True while refresh_paramctls fills the controls, so its values are not written back.</summary>
+        private bool refreshing_paramctls = false;
+
         public MainWindow()
         {
             InitializeComponent();
@@ -67,9 +70,17 @@ namespace Lanvotia
         {
             int earid = MyConfig.current_earid;
             int memidx = MyConfig.current_memidx;
-            MyConfig.refresh_sliderctl(earid, memidx, "X_LIM_TargetGain_dB", slider_limgain);
-            MyConfig.refresh_comboxctl(earid, memidx, "X_EQ_Enable", cb_eqenable);
-            MyConfig.refresh_switchctl(earid, memidx, "X_WDRC_Enable", switch_wdrc);
+            refreshing_paramctls = true;
+            try
+            {
+                MyConfig.refresh_sliderctl(earid, memidx, "X_LIM_TargetGain_dB", slider_limgain);
+                MyConfig.refresh_comboxctl(earid, memidx, "X_EQ_Enable", cb_eqenable);
+                MyConfig.refresh_switchctl(earid, memidx, "X_WDRC_Enable", switch_wdrc);
+            }
+            finally
+            {
+                refreshing_paramctls = false;
+            }
             HA3000 ear = MyConfig.m_ear[earid];
             for (int i = 0; ; i++)
             {
@@ -83,6 +94,35 @@ namespace Lanvotia
                 else
                     flow_eq.Controls.Add(new EqUserControl(eq));
             }
+        }
+
+        /// <summary>
+        /// Hands a user's change of a parameter control to the current ear and memory, then shows the
+        /// parameters again so a rejected value springs back.
+        /// </summary>
+        private void save_paramctl(string param_name, int value)
+        {
+            if (refreshing_paramctls)
+                return;
+            MyConfig.m_ear[MyConfig.current_earid].save_prameter_ha(MyConfig.current_memidx, param_name, value);
+            refresh_paramctls();
+        }
+
+        private void slider_limgain_ValueChanged(object sender, EventArgs e)
+        {
+            save_paramctl("X_LIM_TargetGain_dB", slider_limgain.Value);
+        }
+
+        private void cb_eqenable_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            SDLib.IParameter the_param = MyConfig.m_ear[MyConfig.current_earid].get_parameter_ha(MyConfig.current_memidx, "X_EQ_Enable");
+            if (the_param != null)
+                save_paramctl("X_EQ_Enable", cb_eqenable.SelectedIndex + the_param.Min);
+        }
+
+        private void switch_wdrc_ValueChanged(object sender, EventArgs e)
+        {
+            save_paramctl("X_WDRC_Enable", switch_wdrc.Value ? 1 : 0);
         }
 
         private void detect_ear(int earid)

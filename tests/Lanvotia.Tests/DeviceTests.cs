@@ -49,6 +49,28 @@ namespace Lanvotia.Tests
         }
 
         [Fact]
+        public void parameter_controls_write_the_current_memory_but_a_refresh_writes_nothing()
+        {
+            app.ui(() =>
+            {
+                app.menu("menu_detect_right");
+                HA3000 ear = MyConfig.m_ear[1];
+                IParameter gain = ear.get_parameter_ha(0, "X_LIM_TargetGain_dB");
+                int old = gain.Value;
+                Slider slider = AppFixture.find<Slider>(app.window, "slider_limgain");
+                slider.Value = old - 1;
+                Assert.Equal(old - 1, gain.Value);
+                Assert.Equal(MyConfig.get_paramlabel(gain) + " dB", slider.Text);
+                Assert.Equal("修改参数:X_LIM_TargetGain_dB", app.status(2));
+
+                gain.Value = old;
+                app.window.refresh_paramctls();
+                Assert.Equal(old, slider.Value);
+                Assert.Equal("修改参数:X_LIM_TargetGain_dB", app.status(2));
+            });
+        }
+
+        [Fact]
         public void detect_without_a_device_stays_closed_and_plays_no_tone()
         {
             app.ui(() =>
