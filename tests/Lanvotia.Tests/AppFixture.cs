@@ -17,6 +17,9 @@ namespace Lanvotia.Tests
     {
         public MainWindow window;
         private readonly Thread thread;
+        private readonly string old_expiredate = Properties.Settings.Default.expiredate;
+        private readonly string old_license = Properties.Settings.Default.license;
+        private readonly int old_role_id = Properties.Settings.Default.role_id;
 
         public AppFixture()
         {
@@ -36,6 +39,11 @@ namespace Lanvotia.Tests
         {
             ui(() => window.Close());
             thread.Join();
+            // The per-user settings that start and the tests change are put back as they were found.
+            Properties.Settings.Default.expiredate = old_expiredate;
+            Properties.Settings.Default.license = old_license;
+            Properties.Settings.Default.role_id = old_role_id;
+            Properties.Settings.Default.Save();
         }
 
         public void ui(Action action)

@@ -36,26 +36,15 @@ namespace Lanvotia.Tests
         public void trial_is_written_only_when_no_expiry_is_stored()
         {
             Properties.Settings settings = Properties.Settings.Default;
-            string old_date = settings.expiredate;
-            string old_license = settings.license;
-            try
-            {
-                settings.expiredate = "";
-                new form_register().check_license();
-                string expiredate = DateTime.Now.AddDays(30).ToShortDateString();
-                Assert.Equal(expiredate, settings.expiredate);
-                Assert.Equal(new Encrypthelper().EncryptString(Machineinfo.GetComputerInfo() + expiredate + "0"), settings.license);
+            settings.expiredate = "";
+            new form_register().check_license();
+            string expiredate = DateTime.Now.AddDays(30).ToShortDateString();
+            Assert.Equal(expiredate, settings.expiredate);
+            Assert.Equal(new Encrypthelper().EncryptString(Machineinfo.GetComputerInfo() + expiredate + "0"), settings.license);
 
-                settings.expiredate = "2030-01-01";
-                new form_register().check_license();
-                Assert.Equal("2030-01-01", settings.expiredate);
-            }
-            finally
-            {
-                settings.expiredate = old_date;
-                settings.license = old_license;
-                settings.Save();
-            }
+            settings.expiredate = "2030-01-01";
+            new form_register().check_license();
+            Assert.Equal("2030-01-01", settings.expiredate);
         }
 
         [Fact]
