@@ -343,8 +343,8 @@ namespace Lanvotia
 
 
                 the_chart.ChartAreas["ChartArea1"].AxisY.Title = "dB";
-                // Only this view fixes the Y maximum at 120. The gain chart leaves it as it was,
-                // and the noise chart sets it to 0.
+                // This view and the gain chart fix the Y maximum at 120; the noise chart sets it
+                // to 0.
                 the_chart.ChartAreas["ChartArea1"].AxisY.Maximum = 120;
                 the_chart.ChartAreas["ChartArea1"].AxisY.Interval = 10;
                 the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineWidth = 1;
@@ -472,7 +472,7 @@ namespace Lanvotia
   
         /// <summary>
         /// Same layout as the frequency-response view but plots gain, meaning output minus input
-        /// level, and adds no UCL series.
+        /// level, and empties the UCL series in slot 7.
         /// </summary>
         public static void createGainPanel(Chart the_chart, int earid)
         {
@@ -524,6 +524,7 @@ namespace Lanvotia
 
 
             the_chart.ChartAreas["ChartArea1"].AxisY.Title = "dB";
+            the_chart.ChartAreas["ChartArea1"].AxisY.Maximum = 120;
             the_chart.ChartAreas["ChartArea1"].AxisY.Interval = 10;
             the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineWidth = 1;
             the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineColor = Color.LightGray;
@@ -606,12 +607,13 @@ namespace Lanvotia
                 the_chart.Series[i + 4].Enabled = arr_Curve_enabled[i];
 
             }
+            the_chart.Series[7].Points.Clear();
 
         }
 
         /// <summary>
-        /// Noise view: measured curves only. The target slots are cleared but not filled, and the X
-        /// axis range is left as a previous chart set it.
+        /// Noise view: measured curves only. The target and UCL slots are cleared but not filled, and
+        /// the X axis range is left as a previous chart set it.
         /// </summary>
         public static void createNoisePanel(Chart the_chart,int earid)
         {
@@ -708,6 +710,7 @@ namespace Lanvotia
                 the_chart.Series[i + 4].Enabled = arr_Curve_enabled[i];
 
             }
+            the_chart.Series[7].Points.Clear();
 
         }
     }

@@ -69,7 +69,8 @@ namespace Lanvotia.Tests
         {
             app.ui(() =>
             {
-                detect_with_audiogram();
+                HA3000 ear = detect_with_audiogram();
+                ear.arr_ag_ucls[6] = 100;
                 Chart chart = AppFixture.find<Chart>(app.window, "chart1");
                 MyConfig.current_graphtype = 0;
                 MyConfig.createFrPanel(chart, 1);
@@ -77,10 +78,14 @@ namespace Lanvotia.Tests
                 MyConfig.current_graphtype = 1;
                 MyConfig.createFrPanel(chart, 1);
                 Assert.Equal(output.Select(v => v - 80), chart.Series[2].Points.Select(p => p.YValues[0]));
+                Assert.Empty(chart.Series[7].Points);
                 MyConfig.current_graphtype = 2;
                 MyConfig.createFrPanel(chart, 1);
                 Assert.Equal(64, chart.Series[0].Points.Count);
                 Assert.All(chart.Series[0].Points, p => Assert.True(p.YValues[0] <= 0));
+                MyConfig.current_graphtype = 1;
+                MyConfig.createFrPanel(chart, 1);
+                Assert.Equal(120, chart.ChartAreas["ChartArea1"].AxisY.Maximum);
                 MyConfig.current_graphtype = 0;
             });
         }
