@@ -1173,7 +1173,7 @@ namespace Lanvotia
                     int centre_freq = 0;
                     double centre_ag = -1;
                     this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                    this.jh_auto_wdrc_v4(centre_freq, centre_ag, ch);
+                    this.jh_auto_wdrc_v4(centre_freq, centre_ag, ch - 1);
                 }
             }
             // 
@@ -1183,7 +1183,7 @@ namespace Lanvotia
                 int centre_freq = 0;
                 double centre_ag = -1;
                 this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                this.jh_auto_wdrc_hlgain_v4(centre_freq, centre_ag, ch);
+                this.jh_auto_wdrc_hlgain_v4(centre_freq, centre_ag, ch - 1);
             }
 
             // 
@@ -1193,7 +1193,7 @@ namespace Lanvotia
                 int centre_freq = 0;
                 double centre_ag = -1;
                 this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                this.jh_auto_wdrc_llgain_v4(centre_freq, centre_ag, ch);
+                this.jh_auto_wdrc_llgain_v4(centre_freq, centre_ag, ch - 1);
             }
         }
 
@@ -2138,7 +2138,7 @@ namespace Lanvotia
                     int centre_freq = 0;
                     double centre_ag = -1;
                     this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                    this.jh_auto_wdrc_v4(centre_freq, centre_ag, ch);
+                    this.jh_auto_wdrc_v4(centre_freq, centre_ag, ch - 1);
                     progressHandler?.Report("检查增益,频率=" + centre_freq.ToString());
                 }
             }
@@ -2150,7 +2150,7 @@ namespace Lanvotia
                 int centre_freq = 0;
                 double centre_ag = -1;
                 this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                this.jh_auto_wdrc_hlgain_v4(centre_freq, centre_ag, ch);
+                this.jh_auto_wdrc_hlgain_v4(centre_freq, centre_ag, ch - 1);
 
                 progressHandler?.Report("检查增益,频率=" + centre_freq.ToString());
             }
@@ -2162,7 +2162,7 @@ namespace Lanvotia
                 int centre_freq = 0;
                 double centre_ag = -1;
                 this.nearest_freq(inputlevel, ch, out centre_freq, out centre_ag);
-                this.jh_auto_wdrc_llgain_v4(centre_freq, centre_ag, ch);
+                this.jh_auto_wdrc_llgain_v4(centre_freq, centre_ag, ch - 1);
 
                 progressHandler?.Report("检查增益,频率=" + centre_freq.ToString());
             }

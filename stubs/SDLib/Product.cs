@@ -153,13 +153,13 @@ namespace SDLib
             return x.ToArray();
         }
 
-        /// <summary>WDRC channel 1..count of f: channel ch ends at crossover[ch], the last one has no end.</summary>
+        /// <summary>WDRC channel 0..count-1 of f: channel ch ends at crossover[ch + 1], the last one has no end.</summary>
         static int channel(double[] x, double f)
         {
             for (int ch = 1; ch < x.Length; ch++)
                 if (f <= x[ch])
-                    return ch;
-            return x.Length;
+                    return ch - 1;
+            return x.Length - 1;
         }
 
         /// <summary>EQ band of f: the last band whose crossover (lower edge) is at or below f, else band 0.</summary>
