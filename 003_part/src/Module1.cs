@@ -72,10 +72,10 @@ internal partial class Module1
             // attempt is not blocked.
             if (systemInformation.ContainsKey("App Version"))
             {
-                // The dongle must be strictly newer. For example, dongle 1.2.0 against 1.2.0
-                // fails, and 1.2.1 against 1.2.0 passes. Version throws on a string it cannot
+                // The dongle must be the required version or newer. For example, dongle 1.1.9
+                // against 1.2.0 fails, and 1.2.0 passes. Version throws on a string it cannot
                 // parse.
-                return new Version(systemInformation["App Version"]).CompareTo(GetVersion((VersionRoot*)a)) > 0;
+                return new Version(systemInformation["App Version"]).CompareTo(GetVersion((VersionRoot*)a)) >= 0;
             }
             Console.WriteLine("RSL10 Dongle compatibility check failed, info not yet available. Returning as compatible.");
             return true;

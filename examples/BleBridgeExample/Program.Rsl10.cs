@@ -84,9 +84,9 @@ static partial class Program
         Module1.BleCommunicationAdaptor_Delete(adaptor);
         Console.WriteLine("adaptor deleted");
 
-        Module1.GetCentral((CentralRoot*)((byte*)manager + 12)).SystemInformation["App Version"] = "1.2.0";
+        Module1.GetCentral((CentralRoot*)((byte*)manager + 12)).SystemInformation["App Version"] = "1.1.9";
         adaptor = Module1.CreateAdaptor(manager, c_string(found_address), &error);
-        Console.WriteLine("with dongle App Version 1.2.0: adaptor {0}, {1}", adaptor == null ? "null" : "created", error);
+        Console.WriteLine("with dongle App Version 1.1.9: adaptor {0}, {1}", adaptor == null ? "null" : "created", error);
         Module1.BleManager_DeleteSharedInstance(manager);
         Marshal.FreeHGlobal((IntPtr)host);
         Marshal.FreeHGlobal((IntPtr)finder);

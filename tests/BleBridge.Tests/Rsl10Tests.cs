@@ -88,18 +88,18 @@ namespace BleBridge.Tests
         }
 
         [Fact]
-        public void dongle_must_be_newer_than_the_version_required_unless_it_reports_none()
+        public void dongle_must_be_the_version_required_or_newer_unless_it_reports_none()
         {
             Rsl10Manager* manager = shared_manager();
             IDictionary<string, string> info = Module1.GetCentral((CentralRoot*)((byte*)manager + 12)).SystemInformation;
             string kept = info["App Version"];
             try
             {
-                info["App Version"] = "1.2.0";
+                info["App Version"] = "1.1.9";
                 BleError error = BleError.Ok;
                 Assert.True(Module1.CreateAdaptor(manager, c_string(aid), &error) == null);
                 Assert.Equal(BleError.IncompatibleDongle, error);
-                info["App Version"] = "1.2.1";
+                info["App Version"] = "1.2.0";
                 Assert.True(Module1.IsDongleCompatible(manager));
                 info.Remove("App Version");
                 Assert.True(Module1.IsDongleCompatible(manager));
