@@ -530,6 +530,7 @@ namespace Lanvotia
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.Message);
+                MessageBox.Show("写入听力图失败:" + ex.Message);
 
             }
 
@@ -939,6 +940,7 @@ namespace Lanvotia
             catch (Exception ex)
             {
                 Console.WriteLine("L110:" + ex.Message);
+                MessageBox.Show("设备初始化失败，无法播放");
             }
 
         }
