@@ -8,7 +8,7 @@ using Nibelung.CPD.Device;
 using Xunit;
 
 /// <summary>
-/// Noahlink Wireless half of the bridge, through its entry points, against the Nibelung stand-in
+/// Noahlink Wireless part of the bridge, through its entry points, against the Nibelung stand-in
 /// (its dongle and hearing aid). The dongle library lies beside the tests, so that folder is the driver folder.
 /// </summary>
 public unsafe class NoahLinkTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BleBridge.Tests
 {
-    /// <summary>The RSL10 half over the Arendi stand-in: its dongle on the machine's first COM port and its hearing aid.</summary>
+    /// <summary>The RSL10 part over the Arendi stand-in: its dongle on the machine's first COM port and its hearing aid.</summary>
     public unsafe class Rsl10Tests
     {
         const string aid = "D0:0C:4A:1E:22:7F";

@@ -1,4 +1,4 @@
-// Types and helpers that both pieces of Module1 (Noahlink 002 and RSL10 003) share.
+// Types and helpers that the Noahlink Wireless and RSL10 parts of Module1 share.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -55,10 +55,10 @@ internal unsafe struct BleCommunicationAdaptorDelegate
     public delegate void notification_fn(IntPtr context, void* adaptor, sbyte* service_uuid, sbyte* char_uuid, byte* data, uint n);
 }
 
-/// <summary>Handles a notifying characteristic of a connected device; each half adds its constructor.</summary>
+/// <summary>Handles a notifying characteristic of a connected device; each part adds its constructor.</summary>
 internal partial class CharacteristicCallBack { }
 
-/// <summary>Holds an adaptor's event handlers for its library's events; each half adds its constructor.</summary>
+/// <summary>Holds an adaptor's event handlers for its library's events; each part adds its constructor.</summary>
 internal partial class AdaptorCallBacks { }
 
 internal struct UuidRoot { int handle; }

@@ -1,4 +1,4 @@
-// The RSL10 half's own members: manager and adaptor set-up and teardown, connect, the adaptor calls, and their types.
+// RSL10 part of Module1: its native blocks and their types, manager and adaptor set-up and teardown, connect and the adaptor calls, beside the entry points in Module1.Rsl10.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,7 +73,7 @@ internal unsafe class ManagerHelper
     }
 }
 
-/// <summary>RSL10 half: the peripheral's MTU and data length events, passed on to UpdateDataLength.</summary>
+/// <summary>RSL10 part: the peripheral's MTU and data length events, passed on to UpdateDataLength.</summary>
 internal unsafe partial class AdaptorCallBacks
 {
     readonly Rsl10Adaptor* rsl10;
@@ -92,7 +92,7 @@ internal unsafe partial class AdaptorCallBacks
     }
 }
 
-/// <summary>RSL10 half: hands each notification of a characteristic to the host's adaptor delegate.</summary>
+/// <summary>RSL10 part: hands each notification of a characteristic to the host's adaptor delegate.</summary>
 internal unsafe partial class CharacteristicCallBack
 {
     readonly Rsl10Adaptor* rsl10;

@@ -1,4 +1,4 @@
-// Noahlink Wireless half of Module1: the types and members that 002's Module1.cs calls.
+// Noahlink Wireless part of Module1: its native blocks and their types, the adaptor's set-up and teardown, state, send and V2 receive, beside the calls in Module1.NoahLink.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
