@@ -161,7 +161,7 @@ internal partial class Module1
                     Rsl10Adaptor* result;
                     try
                     {
-                        result = (adaptor != null) ? co(adaptor, item, item2, GetCentral((CentralRoot*)((nint)a + 12)).BondManager, 0) : null;
+                        result = (adaptor != null) ? AdaptorConstruct(adaptor, item, item2, GetCentral((CentralRoot*)((nint)a + 12)).BondManager, 0) : null;
                         constructed = true;
                     }
                     finally
@@ -276,7 +276,7 @@ internal partial class Module1
             Console.WriteLine("Unable to find service {0}", UuidValue((UuidRoot*)a).ToString());
             // A missing service puts the adaptor into the Error state, so the Name, Identity and
             // ManufacturingData calls afterwards return null or 0.
-            df(a, BleCommunicationAdaptorState.Error, "Unable To find service");
+            AdaptorSetState(a, BleCommunicationAdaptorState.Error, "Unable To find service");
             return false;
         }
         int num = ((service.GetCharacteristic(UuidValue((UuidRoot*)((nint)a + 12))) != null) ? 1 : 0);
@@ -290,7 +290,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void* BleManager_GetRsl10SharedInstance(sbyte* comPort)
     {
-        if (bf == null)
+        if (sharedRsl10Manager == null)
         {
             System.ResolveEventHandler handle = null;
             InstallAssemblyResolver(ref handle, "");
@@ -299,7 +299,7 @@ internal partial class Module1
             Rsl10Manager* ptr2;
             try
             {
-                ptr2 = ((ptr != null) ? cw(ptr, handle, comPort) : null);
+                ptr2 = ((ptr != null) ? ManagerConstruct(ptr, handle, comPort) : null);
                 ib = true;
             }
             finally
@@ -310,19 +310,19 @@ internal partial class Module1
                     delete((void*)ptr, 32u);
                 }
             }
-            bf = (void*)ptr2;
+            sharedRsl10Manager = (void*)ptr2;
             if (!IsInitialized(ptr2))
             {
-                Rsl10Manager* intPtr = (Rsl10Manager*)bf;
-                if (bf != null)
+                Rsl10Manager* intPtr = (Rsl10Manager*)sharedRsl10Manager;
+                if (sharedRsl10Manager != null)
                 {
-                    cq((Rsl10Manager*)bf);
+                    ManagerDestroy((Rsl10Manager*)sharedRsl10Manager);
                     delete(intPtr, 32u);
                 }
-                bf = null;
+                sharedRsl10Manager = null;
             }
         }
-        return bf;
+        return sharedRsl10Manager;
     }
 
     internal unsafe static void BleManager_DeleteSharedInstance(void* manager)
@@ -331,7 +331,7 @@ internal partial class Module1
 
     internal unsafe static void BleManager_RegisterDelegate(void* manager, BleManagerDelegate* @delegate)
     {
-        cz((Rsl10Manager*)manager, @delegate);
+        ManagerRegisterDelegate((Rsl10Manager*)manager, @delegate);
     }
 
     internal unsafe static void BleManager_StartScan(void* manager)
@@ -359,7 +359,7 @@ internal partial class Module1
 
     internal unsafe static int BleCommunicationAdaptor_Rssi(void* adaptor)
     {
-        return dd((Rsl10Adaptor*)adaptor);
+        return AdaptorRssi((Rsl10Adaptor*)adaptor);
     }
 
     internal unsafe static sbyte* BleCommunicationAdaptor_Name(void* adaptor)
@@ -409,32 +409,32 @@ internal partial class Module1
 
     internal unsafe static void BleCommunicationAdaptor_Connect(void* adaptor)
     {
-        dg((Rsl10Adaptor*)adaptor);
+        AdaptorConnect((Rsl10Adaptor*)adaptor);
     }
 
     internal unsafe static void BleCommunicationAdaptor_Disconnect(void* adaptor)
     {
-        dj((Rsl10Adaptor*)adaptor);
+        AdaptorDisconnect((Rsl10Adaptor*)adaptor);
     }
 
     internal unsafe static uint BleCommunicationAdaptor_Read(void* adaptor, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
-        return dl((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
+        return AdaptorRead((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
     }
 
     internal unsafe static void BleCommunicationAdaptor_Write(void* adaptor, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
-        dm((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
+        AdaptorWrite((Rsl10Adaptor*)adaptor, serviceUuid, charUuid, data, n, error);
     }
 
     internal unsafe static void BleCommunicationAdaptor_Receive(void* adaptor, byte* data, uint n, BleError* error)
     {
-        dn((Rsl10Adaptor*)adaptor, data, n, error);
+        AdaptorReceive((Rsl10Adaptor*)adaptor, data, n, error);
     }
 
     internal unsafe static void BleCommunicationAdaptor_Send(void* adaptor, byte cmd, byte* data, uint n, BleError* error)
     {
-        dp((Rsl10Adaptor*)adaptor, cmd, data, n, error);
+        AdaptorSend((Rsl10Adaptor*)adaptor, cmd, data, n, error);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -453,12 +453,12 @@ internal partial class Module1
 
     internal unsafe static uint BleCommunicationAdaptor_Receive2(void* adaptor, byte* data, uint n, BleError* error)
     {
-        return dr((Rsl10Adaptor*)adaptor, data, n, error);
+        return AdaptorReceive2((Rsl10Adaptor*)adaptor, data, n, error);
     }
 
     internal unsafe static void BleCommunicationAdaptor_Send2(void* adaptor, byte* data, uint n, BleError* error)
     {
-        ds((Rsl10Adaptor*)adaptor, data, n, error);
+        AdaptorSend2((Rsl10Adaptor*)adaptor, data, n, error);
     }
 
     /// <summary>
@@ -478,7 +478,7 @@ internal partial class Module1
     {
         if (adaptor != null)
         {
-            de((Rsl10Adaptor*)adaptor);
+            AdaptorDestroy((Rsl10Adaptor*)adaptor);
             delete(adaptor, 3420u);
         }
     }

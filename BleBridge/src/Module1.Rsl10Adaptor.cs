@@ -115,7 +115,7 @@ internal unsafe partial class CharacteristicCallBack
 internal partial class Module1
 {
     /// <summary>The RSL10 shared manager, made by BleManager_GetRsl10SharedInstance.</summary>
-    internal unsafe static void* bf;
+    internal unsafe static void* sharedRsl10Manager;
 
     /// <summary>The hearing aid's service and its response, command and V2 characteristics (adaptor +0..+12).</summary>
     static readonly string[] Rsl10Uuids = { "32b21b6c-5f81-4820-91e3-56f01522c37a", "62375654-1a7a-4701-9346-dfd02b69835a",
@@ -142,7 +142,7 @@ internal partial class Module1
     /// Builds the manager: the dongle must be newer than 1.2.0; the central is opened only on a COM port the
     /// machine lists, so on another the manager stays uninitialized.
     /// </summary>
-    internal unsafe static Rsl10Manager* cw(Rsl10Manager* a, ResolveEventHandler resolver, sbyte* comPort)
+    internal unsafe static Rsl10Manager* ManagerConstruct(Rsl10Manager* a, ResolveEventHandler resolver, sbyte* comPort)
     {
         *(int*)a = NewHandle(new Version(1, 2, 0));
         SetResolveHandler(AllocResolveHandler((ResolveEventHandlerRoot*)((nint)a + 4)), resolver);
@@ -160,7 +160,7 @@ internal partial class Module1
     }
 
     /// <summary>Tears the manager down: removes its assembly resolver and frees its handles.</summary>
-    internal unsafe static void cq(Rsl10Manager* a)
+    internal unsafe static void ManagerDestroy(Rsl10Manager* a)
     {
         AppDomain.CurrentDomain.AssemblyResolve -= GetResolveHandler((ResolveEventHandlerRoot*)((nint)a + 4));
         FreeCentral((CentralRoot*)((nint)a + 12));
@@ -172,7 +172,7 @@ internal partial class Module1
     }
 
     /// <summary>Keeps the host's manager delegate; the host owns it.</summary>
-    internal unsafe static void cz(Rsl10Manager* a, BleManagerDelegate* @delegate)
+    internal unsafe static void ManagerRegisterDelegate(Rsl10Manager* a, BleManagerDelegate* @delegate)
     {
         *(BleManagerDelegate**)((nint)a + 24) = @delegate;
     }
@@ -181,7 +181,7 @@ internal partial class Module1
     /// Builds an adaptor for a scanned peripheral: identity (its address), name and maker data from its advertising,
     /// the bond manager, the MTU and data length handlers, and the BLE defaults (MTU 23, data length 27).
     /// </summary>
-    internal unsafe static Rsl10Adaptor* co(Rsl10Adaptor* a, IPeripheral peripheral, AdvertiseInfoList info, IBondManager bondManager, BleCommunicationAdaptorState state)
+    internal unsafe static Rsl10Adaptor* AdaptorConstruct(Rsl10Adaptor* a, IPeripheral peripheral, AdvertiseInfoList info, IBondManager bondManager, BleCommunicationAdaptorState state)
     {
         for (int i = 0; i < 4; i++)
             *(int*)((nint)a + 4 * i) = NewHandle(new Uuid(Rsl10Uuids[i]));
@@ -207,7 +207,7 @@ internal partial class Module1
     }
 
     /// <summary>Tears the adaptor down: unhooks its handlers from the peripheral and frees its handles and strings.</summary>
-    internal unsafe static void de(Rsl10Adaptor* a)
+    internal unsafe static void AdaptorDestroy(Rsl10Adaptor* a)
     {
         IPeripheral peripheral = GetPeripheral((PeripheralRoot*)((nint)a + 28));
         peripheral.AttMtuChanged -= GetAttMtuHandler((AttMtuChangedHandlerRoot*)((nint)a + 16));
@@ -224,7 +224,7 @@ internal partial class Module1
     }
 
     /// <summary>Sets the state (and the error text, when given) and tells the host's delegate.</summary>
-    internal unsafe static void df(Rsl10Adaptor* a, BleCommunicationAdaptorState state, string text)
+    internal unsafe static void AdaptorSetState(Rsl10Adaptor* a, BleCommunicationAdaptorState state, string text)
     {
         *(int*)((nint)a + 100) = (int)state;
         if (text != null)
@@ -235,7 +235,7 @@ internal partial class Module1
         notify_state(*(BleCommunicationAdaptorDelegate**)((nint)a + 3404), a, state);
     }
 
-    internal unsafe static int dd(Rsl10Adaptor* a)
+    internal unsafe static int AdaptorRssi(Rsl10Adaptor* a)
     {
         return *(int*)((nint)a + 100) == (int)BleCommunicationAdaptorState.Error ? 0 : GetPeripheral((PeripheralRoot*)((nint)a + 28)).Rssi;
     }
@@ -244,9 +244,9 @@ internal partial class Module1
     /// Connects, bonds, negotiates MTU 247 and data length 251 (their events set the max payload), discovers the
     /// services and registers the notify callbacks. Any failure turns the state to Error.
     /// </summary>
-    internal unsafe static void dg(Rsl10Adaptor* a)
+    internal unsafe static void AdaptorConnect(Rsl10Adaptor* a)
     {
-        df(a, BleCommunicationAdaptorState.Connecting, null);
+        AdaptorSetState(a, BleCommunicationAdaptorState.Connecting, null);
         IPeripheral peripheral = GetPeripheral((PeripheralRoot*)((nint)a + 28));
         Console.WriteLine("RSL10-Connecting to device ...");
         try
@@ -258,25 +258,25 @@ internal partial class Module1
             peripheral.DiscoverServices();
             LogServices(peripheral);
             RegisterCharacteristicCallbacks(a, peripheral);
-            df(a, BleCommunicationAdaptorState.Connected, null);
+            AdaptorSetState(a, BleCommunicationAdaptorState.Connected, null);
         }
         catch (Exception ex)
         {
-            df(a, BleCommunicationAdaptorState.Error, ex.Message);
+            AdaptorSetState(a, BleCommunicationAdaptorState.Error, ex.Message);
         }
     }
 
-    internal unsafe static void dj(Rsl10Adaptor* a)
+    internal unsafe static void AdaptorDisconnect(Rsl10Adaptor* a)
     {
-        df(a, BleCommunicationAdaptorState.Disconnecting, null);
+        AdaptorSetState(a, BleCommunicationAdaptorState.Disconnecting, null);
         try
         {
             GetPeripheral((PeripheralRoot*)((nint)a + 28)).Disconnect();
-            df(a, BleCommunicationAdaptorState.Disconnected, null);
+            AdaptorSetState(a, BleCommunicationAdaptorState.Disconnected, null);
         }
         catch (Exception ex)
         {
-            df(a, BleCommunicationAdaptorState.Error, ex.Message);
+            AdaptorSetState(a, BleCommunicationAdaptorState.Error, ex.Message);
         }
     }
 
@@ -310,7 +310,7 @@ internal partial class Module1
     }
 
     /// <summary>Reads a characteristic; copies at most n bytes and returns how many.</summary>
-    internal unsafe static uint dl(Rsl10Adaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
+    internal unsafe static uint AdaptorRead(Rsl10Adaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
         try
         {
@@ -330,7 +330,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void dm(Rsl10Adaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
+    internal unsafe static void AdaptorWrite(Rsl10Adaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
         try
         {
@@ -352,7 +352,7 @@ internal partial class Module1
     /// Reads the response characteristic until n bytes are filled; surplus bytes of the last read are dropped. An
     /// empty read turns the state to Error.
     /// </summary>
-    internal unsafe static void dn(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
+    internal unsafe static void AdaptorReceive(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
     {
         *error = BleError.Failure;
         if (*(int*)((nint)a + 100) == (int)BleCommunicationAdaptorState.Error)
@@ -365,7 +365,7 @@ internal partial class Module1
                 byte[] value = characteristic.Read();
                 if (value.Length == 0)
                 {
-                    df(a, BleCommunicationAdaptorState.Error, "0 length cmd_recv length");
+                    AdaptorSetState(a, BleCommunicationAdaptorState.Error, "0 length cmd_recv length");
                     return;
                 }
                 for (int i = 0; i < value.Length && n > 0u; i++, n--)
@@ -380,7 +380,7 @@ internal partial class Module1
     }
 
     /// <summary>Writes the command byte and its n data bytes to the command characteristic.</summary>
-    internal unsafe static void dp(Rsl10Adaptor* a, byte cmd, byte* data, uint n, BleError* error)
+    internal unsafe static void AdaptorSend(Rsl10Adaptor* a, byte cmd, byte* data, uint n, BleError* error)
     {
         *error = BleError.Failure;
         if (*(int*)((nint)a + 100) == (int)BleCommunicationAdaptorState.Error)
@@ -400,7 +400,7 @@ internal partial class Module1
     /// Reads the V2 characteristic until a frame's 0 delimiter and decodes it into data (at most n bytes); returns
     /// its length. Bytes after the delimiter are dropped. An empty read turns the state to Error.
     /// </summary>
-    internal unsafe static uint dr(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
+    internal unsafe static uint AdaptorReceive2(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
     {
         *error = BleError.Failure;
         if (*(int*)((nint)a + 100) == (int)BleCommunicationAdaptorState.Error)
@@ -415,7 +415,7 @@ internal partial class Module1
                 byte[] value = characteristic.Read();
                 if (value.Length == 0)
                 {
-                    df(a, BleCommunicationAdaptorState.Error, "0 length receive2 length");
+                    AdaptorSetState(a, BleCommunicationAdaptorState.Error, "0 length receive2 length");
                     return 0u;
                 }
                 foreach (byte b in value)
@@ -440,7 +440,7 @@ internal partial class Module1
     }
 
     /// <summary>Sends n bytes as one COBS frame on the V2 characteristic.</summary>
-    internal unsafe static void ds(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
+    internal unsafe static void AdaptorSend2(Rsl10Adaptor* a, byte* data, uint n, BleError* error)
     {
         *error = BleError.Failure;
         if (*(int*)((nint)a + 100) == (int)BleCommunicationAdaptorState.Error)
