@@ -19,8 +19,7 @@ internal partial class Module1
     {
         // The slot holds a GCHandle in 4 bytes. If that slot has been freed and zeroed,
         // GCHandle.FromIntPtr throws rather than returning null.
-        int c = ((CentralValue((CentralRoot*)((nint)a + 12)) != null) ? 1 : 0);
-        return (byte)c != 0;
+        return CentralValue((CentralRoot*)((nint)a + 12)) != null;
     }
 
     /// <summary>
@@ -30,9 +29,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSamePath(string p1, string p2)
     {
-        char[] c = new char[1] { '\\' };
-        char[] s = new char[1] { '\\' };
-        return string.Compare(Path.GetFullPath(p1).TrimEnd(s), Path.GetFullPath(p2).TrimEnd(c), StringComparison.OrdinalIgnoreCase) == 0;
+        return string.Compare(Path.GetFullPath(p1).TrimEnd('\\'), Path.GetFullPath(p2).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) == 0;
     }
 
     internal static string GetAssemblyDirectory()
@@ -50,23 +47,10 @@ internal partial class Module1
         if (IsInitialized(a))
         {
             IDictionary<string, string> systemInformation = GetCentral((CentralRoot*)((nint)a + 12)).SystemInformation;
-            ICollection<string> collection = systemInformation.Keys;
             Console.WriteLine("RSL10 Dongle Information:");
-            IEnumerator<string> enumerator = collection.GetEnumerator();
-            try
+            foreach (string key in systemInformation.Keys)
             {
-                while (enumerator.MoveNext())
-                {
-                    string key = enumerator.Current;
-                    Console.WriteLine(((("" + key) + " = ") + systemInformation[key]));
-                }
-            }
-            finally
-            {
-                if (enumerator != null)
-                {
-                    enumerator.Dispose();
-                }
+                Console.WriteLine(key + " = " + systemInformation[key]);
             }
             // Until the dongle has reported its version, the check passes by default so a connect
             // attempt is not blocked.
@@ -93,14 +77,14 @@ internal partial class Module1
     {
         if (IsInitialized(a))
         {
-            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 16);
-            GetHelper((ManagerHelperRoot*)ptr).peripheralList = new List<Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList>>();
-            GetHelper((ManagerHelperRoot*)ptr).peripheralList.Clear();
-            Rsl10Manager* ptr2 = (Rsl10Manager*)((nint)a + 12);
+            ManagerHelperRoot* helper = (ManagerHelperRoot*)((nint)a + 16);
+            GetHelper(helper).peripheralList = new List<Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList>>();
+            GetHelper(helper).peripheralList.Clear();
+            CentralRoot* central = (CentralRoot*)((nint)a + 12);
             // The handler stays subscribed until StopScan removes it. Calling StartScan twice
             // without StopScan adds it twice.
-            GetCentral((CentralRoot*)ptr2).PeripheralDiscovered += GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
-            GetCentral((CentralRoot*)ptr2).StartScan();
+            GetCentral(central).PeripheralDiscovered += GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
+            GetCentral(central).StartScan();
             Debug.WriteLine("Scanning ...");
         }
     }
@@ -114,17 +98,17 @@ internal partial class Module1
     {
         if (IsInitialized(a))
         {
-            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 20);
+            SemaphoreRoot* semaphore = (SemaphoreRoot*)((nint)a + 20);
             // A new semaphore is made on each stop so a release left over from an earlier stop
             // cannot end this wait early.
-            SetSemaphore((SemaphoreRoot*)ptr, new SemaphoreSlim(0));
+            SetSemaphore(semaphore, new SemaphoreSlim(0));
             Debug.WriteLine("Stop scanning ...");
-            Rsl10Manager* ptr2 = (Rsl10Manager*)((nint)a + 12);
-            GetCentral((CentralRoot*)ptr2).StopScan();
+            CentralRoot* central = (CentralRoot*)((nint)a + 12);
+            GetCentral(central).StopScan();
             // The one-second timeout bounds the wait. The code carries on whether or not the
             // semaphore was released.
-            GetSemaphore((SemaphoreRoot*)ptr).Wait(1000);
-            GetCentral((CentralRoot*)ptr2).PeripheralDiscovered -= GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
+            GetSemaphore(semaphore).Wait(1000);
+            GetCentral(central).PeripheralDiscovered -= GetDiscoveredHandler((PeripheralDiscoveredHandlerRoot*)((nint)a + 8));
         }
     }
 
@@ -142,11 +126,11 @@ internal partial class Module1
                 *error = BleError.IncompatibleDongle;
                 return null;
             }
-            Rsl10Manager* ptr = (Rsl10Manager*)((nint)a + 16);
-            if (!object.ReferenceEquals(HelperValue((ManagerHelperRoot*)ptr), null) && !object.ReferenceEquals(GetHelper((ManagerHelperRoot*)ptr).peripheralList, null))
+            ManagerHelperRoot* helper = (ManagerHelperRoot*)((nint)a + 16);
+            if (HelperValue(helper) != null && GetHelper(helper).peripheralList != null)
             {
                 string text = new string(uuid);
-                foreach (Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList> peripheral in GetHelper((ManagerHelperRoot*)ptr).peripheralList)
+                foreach (Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList> peripheral in GetHelper(helper).peripheralList)
                 {
                     global::Arendi.BleLibrary.Remote.IPeripheral item = peripheral.Item1;
                     global::Arendi.BleLibrary.Utility.AdvertiseInfoList item2 = peripheral.Item2;
@@ -170,10 +154,10 @@ internal partial class Module1
                         // exception propagates. The caller never sees a half-built adaptor.
                         if (!constructed)
                         {
-                            delete((void*)adaptor, 3420u);
+                            delete(adaptor, 3420u);
                         }
                     }
-                    return (void*)result;
+                    return result;
                 }
             }
         }
@@ -189,7 +173,6 @@ internal partial class Module1
     {
         string text = new string(portName);
         string[] portNames = SerialPort.GetPortNames();
-        bool result = false;
         for (int i = 0; i < portNames.Length; i++)
         {
             if (string.Compare(portNames[i], text, ignoreCase: true) == 0)
@@ -197,7 +180,7 @@ internal partial class Module1
                 return true;
             }
         }
-        return result;
+        return false;
     }
 
     /// <summary>
@@ -211,15 +194,10 @@ internal partial class Module1
         int dataLength = ((maxRxOctets <= maxTxOctets) ? maxRxOctets : maxTxOctets);
         // For example, with MTU 247 and data length 27, packets = 251 / 27 ≈ 9.30 and the payload
         // is 251 − 7 = 244. With data length 251, packets = 1.0 and the payload is again 244.
-        double packets = (*(int*)((nint)a + 364) + 4.0) / (double)dataLength;
+        double packets = (*(int*)((nint)a + 364) + 4.0) / dataLength;
         uint num = (uint)Math.Round(dataLength * packets - 4.0 - 3.0);
         *(int*)((nint)a + 376) = (int)num;
-        object[] array = new object[4];
-        array[0] = num;
-        array[1] = *(int*)((nint)a + 364);
-        array[2] = dataLength;
-        array[3] = packets;
-        Debug.WriteLine("MaxPayload: {0} with MTU {1} and DL {2} and packets {3}", array);
+        Debug.WriteLine("MaxPayload: {0} with MTU {1} and DL {2} and packets {3}", num, *(int*)((nint)a + 364), dataLength, packets);
     }
 
     /// <summary>
@@ -279,8 +257,7 @@ internal partial class Module1
             AdaptorSetState(a, BleCommunicationAdaptorState.Error, "Unable To find service");
             return false;
         }
-        int num = ((service.GetCharacteristic(UuidValue((UuidRoot*)((nint)a + 12))) != null) ? 1 : 0);
-        return (byte)num != 0;
+        return service.GetCharacteristic(UuidValue((UuidRoot*)((nint)a + 12))) != null;
     }
 
     /// <summary>
@@ -294,30 +271,29 @@ internal partial class Module1
         {
             System.ResolveEventHandler handle = null;
             InstallAssemblyResolver(ref handle, "");
-            Rsl10Manager* ptr = (Rsl10Manager*)@new(32u);
-            bool ib = false;
-            Rsl10Manager* ptr2;
+            Rsl10Manager* memory = (Rsl10Manager*)@new(32u);
+            bool constructed = false;
+            Rsl10Manager* manager;
             try
             {
-                ptr2 = ((ptr != null) ? ManagerConstruct(ptr, handle, comPort) : null);
-                ib = true;
+                manager = ((memory != null) ? ManagerConstruct(memory, handle, comPort) : null);
+                constructed = true;
             }
             finally
             {
-                // A throwing constructor leaves ptr2 unassigned and frees the raw 32-byte block.
-                if (!ib)
+                // A throwing constructor leaves manager unassigned and frees the raw 32-byte block.
+                if (!constructed)
                 {
-                    delete((void*)ptr, 32u);
+                    delete(memory, 32u);
                 }
             }
-            sharedRsl10Manager = (void*)ptr2;
-            if (!IsInitialized(ptr2))
+            sharedRsl10Manager = manager;
+            if (!IsInitialized(manager))
             {
-                Rsl10Manager* intPtr = (Rsl10Manager*)sharedRsl10Manager;
                 if (sharedRsl10Manager != null)
                 {
-                    ManagerDestroy((Rsl10Manager*)sharedRsl10Manager);
-                    delete(intPtr, 32u);
+                    ManagerDestroy(manager);
+                    delete(manager, 32u);
                 }
                 sharedRsl10Manager = null;
             }
@@ -381,9 +357,8 @@ internal partial class Module1
         uint num = max_n;
         if (*(int*)((nint)adaptor + 100) != (int)BleCommunicationAdaptorState.Error)
         {
-            uint num2 = (uint)(*(int*)((nint)adaptor + 80));
-            uint num3 = ((max_n <= num2) ? max_n : num2);
-            num = num3;
+            uint stored = (uint)(*(int*)((nint)adaptor + 80));
+            num = ((max_n <= stored) ? max_n : stored);
             memmove(data, (void*)((nint)adaptor + 48), num);
         }
         else
