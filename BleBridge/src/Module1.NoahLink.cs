@@ -70,13 +70,13 @@ internal partial class Module1
       Module1.SetSemaphore((SemaphoreRoot*)((byte*)a + 84L), new SemaphoreSlim(0));
       *(int*)((byte*)a + 360L) = 0;
       bool connecting = true;
-      int num = 0;
+      int retries = 0;
       Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Connecting, (sbyte*)null);
-      int num1 = 27;
-      int num2 = 27;
-      ushort num3 = 1;
-      ushort num4 = 5000;
-      bool flag = false;
+      int maxRxOctets = 27;
+      int maxTxOctets = 27;
+      ushort slaveLatency = 1;
+      ushort supervisionTimeout = 5000;
+      bool identityResolved = false;
       // A stored identity file that resolves lets the connect loop skip bonding; a file that fails
       // to resolve leaves bonding on as for a new device.
       if (File.Exists(Module1.GetIdentityFilePath(Module1.GetBleDevice((BleDeviceRoot*)((byte*)a + 72L)))))
@@ -85,7 +85,7 @@ internal partial class Module1
         // A result of -1 means the identity was not accepted, so the device is bonded again after
         // connecting.
         if (Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).SecurityManager.ResolveDeviceIdentity(deviceIdentity) != -1)
-          flag = true;
+          identityResolved = true;
       }
       Console.WriteLine("Noahlink-Connecting to device ...");
       // Each CPDException is retried up to three times with 100 ms pauses, so at most four connect
@@ -96,8 +96,8 @@ internal partial class Module1
         {
           // The whole sequence, bonding and discovery included, sits inside the retry, so a
           // failure at any step starts again from Connect.
-          Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Connect((ushort)30, (ushort)60, num3, true, num4);
-          if (!flag)
+          Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Connect(30, 60, slaveLatency, true, supervisionTimeout);
+          if (!identityResolved)
           {
             Console.WriteLine("Noahlink bonding device ...");
             DeviceIdentity deviceIdentity = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).SecurityManager.PerformBonding("");
@@ -105,12 +105,12 @@ internal partial class Module1
           }
           connecting = false;
           Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Connected, (sbyte*)null);
-          Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds((LedPattern)4);
+          Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds(LedPattern.Connected);
           *((sbyte*)a + 3392L) = 0;
           Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).NegotiateMTU();
           // Must follow NegotiateMTU, because the payload size is derived from the MTU the device
           // settled on.
-          Module1.AdaptorComputeMaxPayload(a, num1, num2);
+          Module1.AdaptorComputeMaxPayload(a, maxRxOctets, maxTxOctets);
           Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).UpdatePacketLength(251);
           Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).DiscoverServices();
           // The service looked up is the one whose UUID is held in the adaptor's first handle;
@@ -136,16 +136,16 @@ internal partial class Module1
         }
         catch (CPDException ex)
         {
-          if (num < 3)
+          if (retries < 3)
           {
             Console.WriteLine("Noahlink connect retry ...");
-            ++num;
+            ++retries;
             Thread.Sleep(100);
           }
           else
           {
             connecting = false;
-            Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Error, ((Exception)ex).ToString());
+            Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Error, ex.ToString());
           }
         }
       }
@@ -171,7 +171,7 @@ internal partial class Module1
       Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Disconnected, (sbyte*)null);
       try
       {
-        Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds((LedPattern)3);
+        Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds(LedPattern.Idle);
       }
       catch (Exception ex)
       {
@@ -188,23 +188,23 @@ internal partial class Module1
       int mtuSize = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).MtuSize;
       // Worked example: MTU 247 gives 251 bytes; with 27-byte link packets that is 9 whole
       // packets, 9 × 27 − 7 = 236 bytes of payload.
-      int num1 = mtuSize + 4;
-      int num2 = (int)llDataOctets;
+      int mtuBytes = mtuSize + 4;
+      int octets = (int)llDataOctets;
       // Integer division keeps only whole link-layer packets, so any remainder of the MTU is never
       // used for payload.
-      int num3 = num1 / num2;
-      uint num4 = (uint)(num3 * num2 - 7);
-      *(int*)((byte*)a + 356L) = (int)num4;
-      Console.WriteLine("MaxPayload: {0} with MTU {1} and DL {2} and packets {3}", (object)num4, (object)mtuSize, (object)llDataOctets, (object)num3);
+      int packets = mtuBytes / octets;
+      uint payload = (uint)(packets * octets - 7);
+      *(int*)((byte*)a + 356L) = (int)payload;
+      Console.WriteLine("MaxPayload: {0} with MTU {1} and DL {2} and packets {3}", payload, mtuSize, llDataOctets, packets);
     }
 
 
     internal static unsafe uint AdaptorRead(NoahLinkAdaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
-      *(int*)error = 2;
+      *error = BleError.Failure;
       // State 4 is the Error state; reads, writes and receives return at once while it stands,
       // leaving error code 2.
-      if (*(int*)((byte*)a + 96L) == 4)
+      if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
         return 0U;
       try
       {
@@ -215,27 +215,27 @@ internal partial class Module1
           if (characteristic != null)
           {
             IEnumerator<byte> enumerator = characteristic.ReadValue().Data.GetEnumerator();
-            uint num = 0U;
+            uint count = 0U;
             // Copying stops at n bytes, so a longer value is cut short and the return tells how
             // many bytes were written.
-            while (enumerator.MoveNext() && num < n)
+            while (enumerator.MoveNext() && count < n)
             {
-              data[num] = enumerator.Current;
-              ++num;
+              data[count] = enumerator.Current;
+              ++count;
             }
-            *(int*)error = 0;
-            return num;
+            *error = BleError.Ok;
+            return count;
           }
           else
           {
-            *(int*)error = 3;
+            *error = BleError.CharacteristicNotFound;
             return 0U;
           }
         }
       }
       catch (Exception)
       {
-        *(int*)error = 2;
+        *error = BleError.Failure;
       }
       return 0U;
     }
@@ -243,8 +243,8 @@ internal partial class Module1
 
     internal static unsafe void AdaptorWrite(NoahLinkAdaptor* a, sbyte* serviceUuid, sbyte* charUuid, byte* data, uint n, BleError* error)
     {
-      *(int*)error = 2;
-      if (*(int*)((byte*)a + 96L) == 4)
+      *error = BleError.Failure;
+      if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
         return;
       try
       {
@@ -256,26 +256,26 @@ internal partial class Module1
           {
             // The caller's bytes are copied into a managed array first, as WriteValue takes a byte
             // array.
-            byte[] numArray = new byte[(int)n];
-            Marshal.Copy((IntPtr)((void*)data), numArray, 0, (int)n);
-            characteristic.WriteValue(numArray);
-            *(int*)error = 0;
+            byte[] bytes = new byte[(int)n];
+            Marshal.Copy((IntPtr)data, bytes, 0, (int)n);
+            characteristic.WriteValue(bytes);
+            *error = BleError.Ok;
           }
           else
-            *(int*)error = 3;
+            *error = BleError.CharacteristicNotFound;
         }
       }
       catch (Exception)
       {
-        *(int*)error = 2;
+        *error = BleError.Failure;
       }
     }
 
 
     internal static unsafe void AdaptorReceive(NoahLinkAdaptor* a, byte* data, uint n, BleError* error)
     {
-      *(int*)error = 2;
-      if (*(int*)((byte*)a + 96L) == 4)
+      *error = BleError.Failure;
+      if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
         return;
       try
       {
@@ -284,16 +284,16 @@ internal partial class Module1
         // bytes of the last read are dropped.
         while (n > 0U)
         {
-          IReadOnlyCollection<byte> data1 = characteristic.ReadValue().Data;
+          IReadOnlyCollection<byte> value = characteristic.ReadValue().Data;
           // An empty read would loop forever, so it sets the Error state and returns with code 2
           // still in place.
-          if (data1.Count == 0)
+          if (value.Count == 0)
           {
             Module1.AdaptorSetState(a, BleCommunicationAdaptorState.Error, "0 length cmd_recv length");
-            Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds((LedPattern)4);
+            Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds(LedPattern.Connected);
             return;
           }
-          IEnumerator<byte> enumerator = data1.GetEnumerator();
+          IEnumerator<byte> enumerator = value.GetEnumerator();
           while (enumerator.MoveNext() && n > 0U)
           {
             *data = enumerator.Current;
@@ -301,12 +301,12 @@ internal partial class Module1
             --n;
           }
         }
-        Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds((LedPattern)4);
-        *(int*)error = 0;
+        Module1.AccessCpDevice((CpDeviceRoot*)((byte*)a + 76L)).LED.SetLeds(LedPattern.Connected);
+        *error = BleError.Ok;
       }
       catch (Exception)
       {
-        *(int*)error = 2;
+        *error = BleError.Failure;
       }
     }
 
@@ -324,7 +324,7 @@ internal partial class Module1
     {
       // The file name is built from the device address and address type, so each device keeps its
       // own identity file in the working directory.
-      return device.Address + "-" + ((object)device.AddressType).ToString() + ".xml";
+      return device.Address + "-" + device.AddressType.ToString() + ".xml";
     }
 
 
@@ -361,13 +361,7 @@ internal partial class Module1
     {
       // Both paths are made full and lose trailing backslashes before a case-insensitive compare,
       // so "C:\a\" equals "c:\A".
-      return string.Compare(Path.GetFullPath(p1).TrimEnd(new char[1]
-      {
-        '\\'
-      }), Path.GetFullPath(p2).TrimEnd(new char[1]
-      {
-        '\\'
-      }), StringComparison.InvariantCultureIgnoreCase) == 0;
+      return string.Compare(Path.GetFullPath(p1).TrimEnd('\\'), Path.GetFullPath(p2).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0;
     }
 
 
@@ -387,19 +381,19 @@ internal partial class Module1
       {
         if (Module1.ManagerIsOpen(a))
         {
-          ScanResultRoot* dest1 = (ScanResultRoot*)((byte*)a + 4L);
+          ScanResultRoot* scanResult = (ScanResultRoot*)((byte*)a + 4L);
           // The handler is built from the new ScanResult, and both are kept in handles so they
           // outlive this call.
-          Module1.SetScanResult(dest1, new ScanResult(*(int*)((byte*)a + 16L)));
-          ScanHandlerRoot* dest2 = (ScanHandlerRoot*)((byte*)a + 20L);
-          Module1.SetScanHandler(dest2, new EventHandler<ScannedDeviceUpdateEventArgs>(Module1.GetScanResult(dest1).DeviceFoundEvent));
-          Module1.AccessCpDevice((CpDeviceRoot*)a).OnScannedDevicesUpdates += Module1.GetScanHandler(dest2);
+          Module1.SetScanResult(scanResult, new ScanResult(*(int*)((byte*)a + 16L)));
+          ScanHandlerRoot* scanHandler = (ScanHandlerRoot*)((byte*)a + 20L);
+          Module1.SetScanHandler(scanHandler, new EventHandler<ScannedDeviceUpdateEventArgs>(Module1.GetScanResult(scanResult).DeviceFoundEvent));
+          Module1.AccessCpDevice((CpDeviceRoot*)a).OnScannedDevicesUpdates += Module1.GetScanHandler(scanHandler);
           Module1.AccessCpDevice((CpDeviceRoot*)a).StartScanning(true);
         }
       }
       catch (Exception ex)
       {
-        Console.WriteLine("Noahlink error: {0}", (object)ex.ToString());
+        Console.WriteLine("Noahlink error: {0}", ex.ToString());
       }
     }
 
@@ -417,7 +411,7 @@ internal partial class Module1
       }
       catch (Exception ex)
       {
-        Console.WriteLine("Noahlink error: {0}", (object)ex.ToString());
+        Console.WriteLine("Noahlink error: {0}", ex.ToString());
       }
     }
 
@@ -428,12 +422,12 @@ internal partial class Module1
       {
         if (Module1.ManagerIsOpen(a))
         {
-          string str = new string(uuid);
+          string address = new string(uuid);
           IEnumerator<IBleDevice> enumerator = Module1.AccessCpDevice((CpDeviceRoot*)a).ScannedDevices.GetEnumerator();
           while (enumerator.MoveNext())
           {
             IBleDevice current = enumerator.Current;
-            if (current.Address == str)
+            if (current.Address == address)
             {
               // The 3408 bytes match the size freed in delete; if construction throws, the finally
               // frees the memory before the exception goes on.
@@ -448,19 +442,19 @@ internal partial class Module1
               finally
               {
                 if (!constructed)
-                  Module1.delete((void*)memory, 3408U);
+                  Module1.delete(memory, 3408U);
               }
-              return (void*)adaptor;
+              return adaptor;
             }
           }
         }
         // Null is returned when the manager is not open or no scanned device has that address.
-        return (void*)0;
+        return null;
       }
       catch (Exception ex)
       {
-        Console.WriteLine("Noahlink error: {0}", (object)ex.ToString());
-        return (void*)0;
+        Console.WriteLine("Noahlink error: {0}", ex.ToString());
+        return null;
       }
     }
 
@@ -471,7 +465,7 @@ internal partial class Module1
       // passed.
       if (Module1.sharedManager == null)
       {
-        ResolveEventHandler eventHandler = (ResolveEventHandler)null;
+        ResolveEventHandler eventHandler = null;
         Module1.InstallAssemblyResolver(ref eventHandler, new string(nlwpath));
         try
         {
@@ -486,27 +480,27 @@ internal partial class Module1
           finally
           {
             if (!constructed)
-              Module1.delete((void*)memory, 24U);
+              Module1.delete(memory, 24U);
           }
-          Module1.sharedManager = (void*)manager;
+          Module1.sharedManager = manager;
           // A manager that opened no device is destroyed at once and null returned, so the next
           // call tries again.
           if (!Module1.ManagerIsOpen(manager))
           {
             if (Module1.sharedManager != null)
               Module1.ManagerDeletingDestructor((Manager*)Module1.sharedManager, 1U);
-            Module1.sharedManager = (void*)0;
+            Module1.sharedManager = null;
           }
         }
         catch (MissingMethodException ex)
         {
           // A MissingMethodException here is taken as a driver older than the bridge needs.
           Console.WriteLine("Update Noahlink drivers to version 1.3.0");
-          Console.WriteLine("{0}", (object)((Exception)ex).ToString());
+          Console.WriteLine("{0}", ex.ToString());
         }
         catch (Exception ex)
         {
-          Console.WriteLine("Noahlink error: {0}", (object)ex.ToString());
+          Console.WriteLine("Noahlink error: {0}", ex.ToString());
         }
       }
       return Module1.sharedManager;
@@ -518,8 +512,8 @@ internal partial class Module1
       Module1.ManagerDestroy(a);
       // Bit 1 of flags decides whether the memory is freed after destruction.
       if (((int)flags & 1) != 0)
-        Module1.delete((void*)a, 24U);
-      return (void*)a;
+        Module1.delete(a, 24U);
+      return a;
     }
 
 
@@ -530,7 +524,7 @@ internal partial class Module1
       Module1.ManagerDestroy((Manager*)manager);
       Module1.delete(manager, 24U);
       // Clearing the shared pointer lets a later GetSharedInstance build a new manager.
-      Module1.sharedManager = (void*)0;
+      Module1.sharedManager = null;
     }
 
 
@@ -548,7 +542,7 @@ internal partial class Module1
 
     internal static unsafe void* BleNoahLinkCommunicationAdaptor_Create(sbyte* uuid, sbyte* nlwpath, BleError* error)
     {
-      *(int*)error = 0;
+      *error = BleError.Ok;
       return Module1.ManagerCreateAdaptor((Manager*)Module1.BleNoahLinkManager_GetSharedInstance(nlwpath), uuid);
     }
 
@@ -557,33 +551,33 @@ internal partial class Module1
     {
       // Identity and name pointers are withheld while in the Error state; they point into the
       // adaptor and live only as long as it does.
-      return *(int*)((byte*)adaptor + 96L) == 4 ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 20L);
+      return *(int*)((byte*)adaptor + 96L) == (int)BleCommunicationAdaptorState.Error ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 20L);
     }
 
 
     internal static unsafe int BleNoahLinkCommunicationAdaptor_Rssi(void* adaptor)
     {
-      return *(int*)((byte*)adaptor + 96L) == 4 ? 0 : Module1.AccessBleDevice((BleDeviceRoot*)((byte*)adaptor + 72L)).RSSI;
+      return *(int*)((byte*)adaptor + 96L) == (int)BleCommunicationAdaptorState.Error ? 0 : Module1.AccessBleDevice((BleDeviceRoot*)((byte*)adaptor + 72L)).RSSI;
     }
 
 
     internal static unsafe sbyte* BleNoahLinkCommunicationAdaptor_Name(void* adaptor)
     {
-      return *(int*)((byte*)adaptor + 96L) == 4 ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 3384L);
+      return *(int*)((byte*)adaptor + 96L) == (int)BleCommunicationAdaptorState.Error ? (sbyte*)0 : *(sbyte**)((byte*)adaptor + 3384L);
     }
 
 
     internal static unsafe uint BleNoahLinkCommunicationAdaptor_ManufacturingData(void* adaptor, byte* data, uint max_n)
     {
       uint n = max_n;
-      if (*(int*)((byte*)adaptor + 96L) == 4)
+      if (*(int*)((byte*)adaptor + 96L) == (int)BleCommunicationAdaptorState.Error)
         return 0U;
       // The stored length of manufacturer data caps the copy, so at most min(max_n, stored) bytes
       // are written.
-      uint num = (uint)*(int*)((byte*)adaptor + 68L);
-      if (max_n > num)
-        n = num;
-      Module1.memmove((void*)data, (void*)((byte*)adaptor + 28L), n);
+      uint stored = (uint)*(int*)((byte*)adaptor + 68L);
+      if (max_n > stored)
+        n = stored;
+      Module1.memmove(data, (byte*)adaptor + 28L, n);
       return n;
     }
 
@@ -598,7 +592,7 @@ internal partial class Module1
     {
       // The description is only returned in the Error state; in every other state the result is
       // null.
-      return *(int*)((byte*)adaptor + 96L) != 4 ? (sbyte*)0 : (sbyte*)((byte*)adaptor + 100L);
+      return *(int*)((byte*)adaptor + 96L) != (int)BleCommunicationAdaptorState.Error ? (sbyte*)0 : (sbyte*)((byte*)adaptor + 100L);
     }
 
 
@@ -696,7 +690,7 @@ internal partial class Module1
     {
       // Set changes the target of the existing handle, so Alloc must have run first.
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -714,7 +708,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe ScanHandlerRoot* AllocScanHandler(ScanHandlerRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -731,7 +725,7 @@ internal partial class Module1
     internal static unsafe ResolveHandlerRoot* SetResolveHandler(ResolveHandlerRoot* a, ResolveEventHandler t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -749,7 +743,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe ResolveHandlerRoot* AllocResolveHandler(ResolveHandlerRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -766,7 +760,7 @@ internal partial class Module1
     internal static unsafe ScanResultRoot* SetScanResult(ScanResultRoot* a, ScanResult t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -784,7 +778,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe ScanResultRoot* AllocScanResult(ScanResultRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -801,7 +795,7 @@ internal partial class Module1
     internal static unsafe UsbDisconnectHandlerRoot* SetUsbDisconnectHandler(UsbDisconnectHandlerRoot* a, EventHandler<USBDisconnectEventArgs> t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -819,7 +813,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe UsbDisconnectHandlerRoot* AllocUsbDisconnectHandler(UsbDisconnectHandlerRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -836,7 +830,7 @@ internal partial class Module1
     internal static unsafe PacketLengthHandlerRoot* SetPacketLengthHandler(PacketLengthHandlerRoot* a, EventHandler<PacketLengthUpdateEventArgs> t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -854,7 +848,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe PacketLengthHandlerRoot* AllocPacketLengthHandler(PacketLengthHandlerRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -871,7 +865,7 @@ internal partial class Module1
     internal static unsafe DisconnectHandlerRoot* SetDisconnectHandler(DisconnectHandlerRoot* a, EventHandler<DisconnectEventArgs> t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -889,7 +883,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe DisconnectHandlerRoot* AllocDisconnectHandler(DisconnectHandlerRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -906,7 +900,7 @@ internal partial class Module1
     internal static unsafe CallBackListRoot* SetCallBackList(CallBackListRoot* a, List<CharacteristicCallBack> t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -924,7 +918,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe CallBackListRoot* AllocCallBackList(CallBackListRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -941,7 +935,7 @@ internal partial class Module1
     internal static unsafe SemaphoreRoot* SetSemaphore(SemaphoreRoot* a, SemaphoreSlim t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -959,7 +953,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe SemaphoreRoot* AllocSemaphore(SemaphoreRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -976,7 +970,7 @@ internal partial class Module1
     internal static unsafe AdaptorCallBacksRoot* SetAdaptorCallBacks(AdaptorCallBacksRoot* a, AdaptorCallBacks t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -994,7 +988,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe AdaptorCallBacksRoot* AllocAdaptorCallBacks(AdaptorCallBacksRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -1018,7 +1012,7 @@ internal partial class Module1
     internal static unsafe CpDeviceRoot* SetCpDevice(CpDeviceRoot* a, ICPDevice t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -1036,7 +1030,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe CpDeviceRoot* AllocCpDevice(CpDeviceRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -1060,7 +1054,7 @@ internal partial class Module1
     internal static unsafe BleDeviceRoot* SetBleDevice(BleDeviceRoot* a, IBleDevice t)
     {
       GCHandle handle = (GCHandle)new IntPtr(*(int*)a);
-      handle.Target = (object)t;
+      handle.Target = t;
       return a;
     }
 
@@ -1078,7 +1072,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe BleDeviceRoot* AllocBleDevice(BleDeviceRoot* a)
     {
-      *(int*)a = (int)((IntPtr)GCHandle.Alloc((object)null)).ToPointer();
+      *(int*)a = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
       return a;
     }
 
@@ -1114,13 +1108,13 @@ internal partial class Module1
 
     internal static unsafe uint cobs_dec_finish(cobs_t* c)
     {
-      uint num = (uint)*(int*)((byte*)c + 12L);
+      uint count = (uint)*(int*)((byte*)c + 12L);
       // The frame is accepted only when the count of bytes written, less the starting position, is
       // one less than the pending code byte; any other gap marks error 2 and the result becomes 0.
-      if ((int)num - *(int*)((byte*)c + 8L) != (int)*(byte*)((byte*)c + 16L) - 1)
+      if ((int)count - *(int*)((byte*)c + 8L) != *(byte*)((byte*)c + 16L) - 1)
         *(int*)((byte*)c + 20L) = 2;
       // A nonzero error state always yields 0, so callers cannot tell a failed decode from an
       // empty frame by length alone.
-      return *(int*)((byte*)c + 20L) != 0 ? 0U : num;
+      return *(int*)((byte*)c + 20L) != 0 ? 0U : count;
     }
 }

@@ -216,37 +216,37 @@ internal partial class Module1
     /// <summary>Writes the command byte followed by n data bytes to the send characteristic.</summary>
     internal static unsafe void AdaptorSend(NoahLinkAdaptor* a, byte cmd, byte* data, uint n, BleError* error)
     {
-        *(int*)error = 2;
-        if (*(int*)((byte*)a + 96L) == 4)
+        *error = BleError.Failure;
+        if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
             return;
         try
         {
             ICharacteristic characteristic = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Services[Module1.GetUuid((UuidRoot*)a)].Characteristics[Module1.GetUuid((UuidRoot*)((byte*)a + 8L))];
             characteristic.WriteValue(Module1.command_packet(cmd, data, n));
-            *(int*)error = 0;
+            *error = BleError.Ok;
         }
         catch (Exception)
         {
-            *(int*)error = 2;
+            *error = BleError.Failure;
         }
     }
 
     /// <summary>Writes n bytes as one COBS frame to the V2 characteristic, in pieces of the max payload.</summary>
     internal static unsafe void AdaptorSend2(NoahLinkAdaptor* a, byte* data, uint n, BleError* error)
     {
-        *(int*)error = 2;
-        if (*(int*)((byte*)a + 96L) == 4)
+        *error = BleError.Failure;
+        if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
             return;
         try
         {
             ICharacteristic characteristic = Module1.AccessBleDevice((BleDeviceRoot*)((byte*)a + 72L)).Services[Module1.GetUuid((UuidRoot*)a)].Characteristics[Module1.GetUuid((UuidRoot*)((byte*)a + 12L))];
             foreach (byte[] piece in Module1.pieces(Module1.cobs_encode(data, n), *(int*)((byte*)a + 356L)))
                 characteristic.WriteValue(piece);
-            *(int*)error = 0;
+            *error = BleError.Ok;
         }
         catch (Exception)
         {
-            *(int*)error = 2;
+            *error = BleError.Failure;
         }
     }
 
@@ -256,8 +256,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe uint AdaptorReceive2(NoahLinkAdaptor* a, byte* data, uint n, BleError* error)
     {
-        *(int*)error = 2;
-        if (*(int*)((byte*)a + 96L) == 4)
+        *error = BleError.Failure;
+        if (*(int*)((byte*)a + 96L) == (int)BleCommunicationAdaptorState.Error)
             return 0U;
         SemaphoreSlim semaphore = Module1.GetSemaphore((SemaphoreRoot*)((byte*)a + 84L));
         byte* held = (byte*)a + 364L;
@@ -283,7 +283,7 @@ internal partial class Module1
             length = Module1.cobs_dec_finish(&c);
         }
         if (Module1.cobs_error(&c) == cobs_error_e.COBS_OK)
-            *(int*)error = 0;
+            *error = BleError.Ok;
         return length;
     }
 
