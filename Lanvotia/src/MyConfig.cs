@@ -61,37 +61,36 @@ namespace Lanvotia
             }
             else if (partype == ParameterType.AnnotListSignedInteger)
             {
-                IIndexedList elt2 = param.ListValues;
-                int count2 = elt2.Count;
+                IIndexedList value_list = param.ListValues;
                 int i = 0;
-                double ttt = 0;
+                double entry_value = 0;
                 // The list is walked until position Value is reached. If Value is past the end,
                 // the label falls back to 0.
-                foreach (object elt in elt2)
+                foreach (object list_entry in value_list)
                 {
                     if (i == param_val)
                     {
                         // The entry is converted to an integer, so any fraction is rounded before
                         // it is formatted.
-                        ttt = Convert.ToInt32(elt);
+                        entry_value = Convert.ToInt32(list_entry);
                         break;
                     }
                     i++;
                 }
 
-                return string.Format("{0:G}", ttt);
+                return string.Format("{0:G}", entry_value);
             }
             else if (partype == ParameterType.IndexedText)
             {
                 string[] items = new String[255];
-                IIndexedTextList elt2 = param.TextListValues;
+                IIndexedTextList value_list = param.TextListValues;
 
-                int count2 = 0;
-                foreach (object elt in elt2)
+                int entry_idx = 0;
+                foreach (object list_entry in value_list)
                 {
 
-                    items[count2] = Convert.ToString(elt);
-                    count2++;
+                    items[entry_idx] = Convert.ToString(list_entry);
+                    entry_idx++;
                 }
                 // Value is used straight as an index into the text list. The array is fixed at 255
                 // slots, so a longer list overflows while filling it, and an index past the filled
@@ -202,20 +201,20 @@ namespace Lanvotia
                     if (partype == ParameterType.IndexedText)
                     {
                         string[] items = new String[255];
-                        IIndexedTextList elt2 = the_param.TextListValues;
+                        IIndexedTextList value_list = the_param.TextListValues;
 
-                        int count2 = 0;
-                        foreach (object elt in elt2)
+                        int entry_idx = 0;
+                        foreach (object list_entry in value_list)
                         {
                             // Only list entries whose position lies within Min..Max are shown,
                             // which keeps the item positions lined up with Value - Min.
-                            if ((count2 >= min_i) && (count2 <= max_i))
+                            if ((entry_idx >= min_i) && (entry_idx <= max_i))
                             {
                                 // Text entries go through the Chinese label table; anything
                                 // without a translation is shown in English.
-                                comctl.Items.Add(get_cntext(Convert.ToString(elt)));
+                                comctl.Items.Add(get_cntext(Convert.ToString(list_entry)));
                             }
-                            count2++;
+                            entry_idx++;
                         }
 
                     }
@@ -223,16 +222,16 @@ namespace Lanvotia
 
                     if (partype == ParameterType.AnnotListSignedInteger)
                     {
-                        int count2 = 0;
-                        double ttt = 0;
+                        int entry_idx = 0;
+                        double entry_value = 0;
 
-                        IIndexedList elt2 = the_param.ListValues;
-                        foreach (object elt in elt2)
+                        IIndexedList value_list = the_param.ListValues;
+                        foreach (object list_entry in value_list)
                         {
-                            ttt = Convert.ToDouble(elt);
-                            if ((count2 >= min_i) && (count2 <= max_i))
-                                comctl.Items.Add(ttt.ToString()+" "+param_units);
-                            count2++;
+                            entry_value = Convert.ToDouble(list_entry);
+                            if ((entry_idx >= min_i) && (entry_idx <= max_i))
+                                comctl.Items.Add(entry_value.ToString()+" "+param_units);
+                            entry_idx++;
                         }
 
                     }
