@@ -130,11 +130,11 @@ internal partial class Module1
             if (HelperValue(helper) != null && GetHelper(helper).peripheralList != null)
             {
                 string text = new string(uuid);
-                foreach (Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList> peripheral in GetHelper(helper).peripheralList)
+                foreach (Tuple<global::Arendi.BleLibrary.Remote.IPeripheral, global::Arendi.BleLibrary.Utility.AdvertiseInfoList> found in GetHelper(helper).peripheralList)
                 {
-                    global::Arendi.BleLibrary.Remote.IPeripheral item = peripheral.Item1;
-                    global::Arendi.BleLibrary.Utility.AdvertiseInfoList item2 = peripheral.Item2;
-                    if (!(item.Address.ToString() == text))
+                    global::Arendi.BleLibrary.Remote.IPeripheral peripheral = found.Item1;
+                    global::Arendi.BleLibrary.Utility.AdvertiseInfoList info = found.Item2;
+                    if (!(peripheral.Address.ToString() == text))
                     {
                         continue;
                     }
@@ -145,7 +145,7 @@ internal partial class Module1
                     Rsl10Adaptor* result;
                     try
                     {
-                        result = (adaptor != null) ? AdaptorConstruct(adaptor, item, item2, GetCentral((CentralRoot*)((nint)a + 12)).BondManager, 0) : null;
+                        result = (adaptor != null) ? AdaptorConstruct(adaptor, peripheral, info, GetCentral((CentralRoot*)((nint)a + 12)).BondManager, BleCommunicationAdaptorState.Disconnected) : null;
                         constructed = true;
                     }
                     finally
@@ -212,13 +212,13 @@ internal partial class Module1
             return;
         }
         SetCallbackList((CharacteristicCallBackListRoot*)((nint)a + 96), new List<CharacteristicCallBack>());
-        foreach (global::Arendi.BleLibrary.Service.IService serviceL in device.ServiceList)
+        foreach (global::Arendi.BleLibrary.Service.IService service in device.ServiceList)
         {
-            foreach (global::Arendi.BleLibrary.Service.ICharacteristic characteristic in serviceL.Characteristics)
+            foreach (global::Arendi.BleLibrary.Service.ICharacteristic characteristic in service.Characteristics)
             {
                 if (((int)characteristic.Property & 0x10) != 0)
                 {
-                    GetCallbackList((CharacteristicCallBackListRoot*)((nint)a + 96)).Add(new CharacteristicCallBack(a, serviceL, characteristic));
+                    GetCallbackList((CharacteristicCallBackListRoot*)((nint)a + 96)).Add(new CharacteristicCallBack(a, service, characteristic));
                 }
             }
         }
