@@ -295,7 +295,7 @@ namespace Lanvotia
             else
             {
                 int the_size = 13;
-                int[] oset = { 50, 65, 80 };
+                int[] input_levels = { 50, 65, 80 };
                 HA3000 the_ear = m_ear[earid];
 
                 
@@ -361,39 +361,39 @@ namespace Lanvotia
                 }
 
 
-                Color[] param = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
+                Color[] curve_colors = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
                 
-                string[] gsseries = new string[] {"50 dB实际曲线","65 dB实际曲线","80 dB实际曲线"};
+                string[] curve_names = new string[] {"50 dB实际曲线","65 dB实际曲线","80 dB实际曲线"};
                 for (int j = 0; j < 3;j++ )
                 {
                     the_chart.Series[j].ChartType = SeriesChartType.Spline;
                     the_chart.Series[j].Points.Clear();
                     the_chart.Series[j].XAxisType = AxisType.Secondary;
-                    the_chart.Series[j].Name = gsseries[j];
-                    the_chart.Series[j].ToolTip = gsseries[j];
+                    the_chart.Series[j].Name = curve_names[j];
+                    the_chart.Series[j].ToolTip = curve_names[j];
                     the_chart.Series[j].BorderDashStyle = System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Solid;
                     the_chart.Series[j].BorderWidth = 1;
-                    the_chart.Series[j].Color = param[j];
+                    the_chart.Series[j].Color = curve_colors[j];
 
                     // Each measured curve is one '|'-separated string of numbers; a field that
                     // does not parse as a number throws here, and an empty string gives a single
                     // empty field that throws too.
-                    string orgroup = arr_gs[j];
-                    string[] orgroup1 = orgroup.Split(new Char[] {'|'});
-                    int orgroup_num = orgroup1.Length;
-                    for (int k = 0; k < orgroup_num; k++)
+                    string curve_str = arr_gs[j];
+                    string[] curve_fields = curve_str.Split(new Char[] {'|'});
+                    int field_count = curve_fields.Length;
+                    for (int k = 0; k < field_count; k++)
                     {
                         // Measured points use x = k + 1 on the secondary axis, which is
                         // logarithmic base 2 from 1 to 64, so each point sits one octave-step
                         // doubling to the right of the previous one.
                         double resx = k + 1;
-                        double resy = Convert.ToDouble(orgroup1[k]);
+                        double resy = Convert.ToDouble(curve_fields[k]);
                         DataPoint item = new DataPoint(resx, resy);
                         the_chart.Series[j].Points.Add(item);
                     }
                 }
 
-                string[] gstseries = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
+                string[] target_names = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
                 int[] xaxesb = new int[] { 125,187,250,375,500,750,1000,1500,2000, 3000,4000, 6000, 8000 };
 
                 //target data from target panel
@@ -403,23 +403,23 @@ namespace Lanvotia
                 {
                     the_chart.Series[j+4].ChartType = SeriesChartType.Spline;
                     the_chart.Series[j+4].Points.Clear();
-                    the_chart.Series[j+4].Name = gstseries[j];
-                    the_chart.Series[j+4].ToolTip = gstseries[j];
+                    the_chart.Series[j+4].Name = target_names[j];
+                    the_chart.Series[j+4].ToolTip = target_names[j];
                     the_chart.Series[j + 4].BorderDashStyle = System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Dash;
                     
-                    the_chart.Series[j+4].Color = param[j];
+                    the_chart.Series[j+4].Color = curve_colors[j];
 
-                    string orgroup = the_ear.arr_target[j];
-                    string[] orgroup1 = orgroup.Split(new Char[] { '|' });
+                    string curve_str = the_ear.arr_target[j];
+                    string[] curve_fields = curve_str.Split(new Char[] { '|' });
                     // Exactly 13 target values are read; a target string with fewer fields throws
                     // IndexOutOfRangeException.
                     for (int k = 0; k < the_size; k++)
                     {
-                        double resy = Convert.ToDouble(orgroup1[k]);
+                        double resy = Convert.ToDouble(curve_fields[k]);
                         // The target array holds gain, so adding the input level (50, 65 or 80)
                         // turns it into output level to match the measured curves. For example a
                         // gain of 20 on the 65 dB curve plots at 85.
-                        resy += oset[j];
+                        resy += input_levels[j];
                         // Target points use x = k * 0.5 on the primary axis (0 to 6), so the 13
                         // points step in half units: k = 12 gives x = 6.0, the right edge.
                         double resx = Math.Round((k * 0.5), 1);
@@ -476,7 +476,7 @@ namespace Lanvotia
         public static void createGainPanel(Chart the_chart, int earid)
         {
             int the_size = 13;
-            int[] oset = { 50, 65, 80 };
+            int[] input_levels = { 50, 65, 80 };
             HA3000 the_ear = m_ear[earid];
 
 
@@ -538,39 +538,39 @@ namespace Lanvotia
             }
 
 
-            Color[] param = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
+            Color[] curve_colors = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
 
-            string[] gsseries = new string[] { "50 dB实际曲线", "65 dB实际曲线", "80 dB实际曲线" };
+            string[] curve_names = new string[] { "50 dB实际曲线", "65 dB实际曲线", "80 dB实际曲线" };
             for (int j = 0; j < 3; j++)
             {
                 the_chart.Series[j].ChartType = SeriesChartType.Spline;
                 the_chart.Series[j].Points.Clear();
                 the_chart.Series[j].XAxisType = AxisType.Secondary;
-                the_chart.Series[j].Name = gsseries[j];
-                the_chart.Series[j].ToolTip = gsseries[j];
+                the_chart.Series[j].Name = curve_names[j];
+                the_chart.Series[j].ToolTip = curve_names[j];
                 the_chart.Series[j].BorderDashStyle = System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Solid;
                 the_chart.Series[j].BorderWidth = 1;
-                the_chart.Series[j].Color = param[j];
+                the_chart.Series[j].Color = curve_colors[j];
 
-                string orgroup = arr_gs[j];
-                string[] orgroup1 = orgroup.Split(new Char[] { '|' });
-                int orgroup_num = orgroup1.Length;
-                for (int k = 0; k < orgroup_num; k++)
+                string curve_str = arr_gs[j];
+                string[] curve_fields = curve_str.Split(new Char[] { '|' });
+                int field_count = curve_fields.Length;
+                for (int k = 0; k < field_count; k++)
                 {
                     double resx = k + 1;
-                    double resy = Convert.ToDouble(orgroup1[k]);
+                    double resy = Convert.ToDouble(curve_fields[k]);
 
                     // The gain chart subtracts the input level from each measured output value.
                     // For example 95 on the 80 dB curve plots as a gain of 15. Target values are
                     // drawn unchanged, since they are already gain.
-                    resy -= oset[j];
+                    resy -= input_levels[j];
 
                     DataPoint item = new DataPoint(resx, resy);
                     the_chart.Series[j].Points.Add(item);
                 }
             }
 
-            string[] gstseries = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
+            string[] target_names = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
             int[] xaxesb = new int[] { 125, 187, 250, 375, 500, 750, 1000, 1500, 2000, 3000, 4000, 6000, 8000 };
 
             //target data from target panel
@@ -581,17 +581,17 @@ namespace Lanvotia
                 the_chart.Series[j + 4].ChartType = SeriesChartType.Spline;
                 the_chart.Series[j + 4].Points.Clear();
 
-                the_chart.Series[j + 4].Name = gstseries[j];
-                the_chart.Series[j + 4].ToolTip = gstseries[j];
+                the_chart.Series[j + 4].Name = target_names[j];
+                the_chart.Series[j + 4].ToolTip = target_names[j];
                 the_chart.Series[j + 4].BorderDashStyle = System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Dash;
 
-                the_chart.Series[j + 4].Color = param[j];
+                the_chart.Series[j + 4].Color = curve_colors[j];
 
-                string orgroup = the_ear.arr_target[j];
-                string[] orgroup1 = orgroup.Split(new Char[] { '|' });
+                string curve_str = the_ear.arr_target[j];
+                string[] curve_fields = curve_str.Split(new Char[] { '|' });
                 for (int k = 0; k < the_size; k++)
                 {
-                    double resy = Convert.ToDouble(orgroup1[k]);
+                    double resy = Convert.ToDouble(curve_fields[k]);
                     double resx = Math.Round((k * 0.5), 1);
                     DataPoint item = new DataPoint(resx, resy);
                     the_chart.Series[j + 4].Points.Add(item);
@@ -616,7 +616,7 @@ namespace Lanvotia
         /// </summary>
         public static void createNoisePanel(Chart the_chart,int earid)
         {
-            int[] oset = { 50, 65, 80 };
+            int[] input_levels = { 50, 65, 80 };
             HA3000 the_ear = m_ear[earid];
 
             the_ear.load_noisegraph(current_memidx);
@@ -669,27 +669,27 @@ namespace Lanvotia
 
             
 
-            Color[] param = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
+            Color[] curve_colors = { Color.DarkBlue, Color.LightSeaGreen, Color.Red };
 
-            string[] gsseries = new string[] { "50 dB", "65 dB", "80 dB" };
+            string[] curve_names = new string[] { "50 dB", "65 dB", "80 dB" };
             for (int j = 0; j < 3; j++)
             {
                 the_chart.Series[j].ChartType = SeriesChartType.Spline;
                 the_chart.Series[j].Points.Clear();
                 the_chart.Series[j].XAxisType = AxisType.Secondary;
-                the_chart.Series[j].Name = gsseries[j];
-                the_chart.Series[j].ToolTip = gsseries[j];
+                the_chart.Series[j].Name = curve_names[j];
+                the_chart.Series[j].ToolTip = curve_names[j];
                 the_chart.Series[j].BorderDashStyle = System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Solid;
                 the_chart.Series[j].BorderWidth = 1;
-                the_chart.Series[j].Color = param[j];
+                the_chart.Series[j].Color = curve_colors[j];
 
-                string orgroup = arr_gs[j];
-                string[] orgroup1 = orgroup.Split(new Char[] { '|' });
-                int orgroup_num = orgroup1.Length;
-                for (int k = 0; k < orgroup_num; k++)
+                string curve_str = arr_gs[j];
+                string[] curve_fields = curve_str.Split(new Char[] { '|' });
+                int field_count = curve_fields.Length;
+                for (int k = 0; k < field_count; k++)
                 {
                     double resx = k + 1;
-                    double resy = Convert.ToDouble(orgroup1[k]);
+                    double resy = Convert.ToDouble(curve_fields[k]);
                     DataPoint item = new DataPoint(resx, resy);
                     the_chart.Series[j].Points.Add(item);
                 }
