@@ -57,7 +57,7 @@ namespace Lanvotia
         public string lib_name = "E7160SL";
         int hybrid_id = 0;
 
-        private int[] arr_freqparamnames = new int[48];
+        private int[] arr_eqfreqs = new int[48];
         private int[] arr_wdrcfreqs = new int[16];
 
 
@@ -123,28 +123,28 @@ namespace Lanvotia
             JToken u_part = jdata[2];
             foreach (JToken x in a_part)
             {
-                int[] tmp_arr = new int[2];
-                tmp_arr = decode_part_ag_array(x);
+                int[] ag_pair = new int[2];
+                ag_pair = decode_part_ag_array(x);
 
-                int k = tmp_arr[0];
-                int v = tmp_arr[1];
+                int k = ag_pair[0];
+                int v = ag_pair[1];
                 arr_ag_acs[k] = v;
             }
             foreach (JToken x in b_part)
             {
-                int[] tmp_arr = new int[2];
-                tmp_arr = decode_part_ag_array(x);
+                int[] ag_pair = new int[2];
+                ag_pair = decode_part_ag_array(x);
 
-                int k = tmp_arr[0];
-                int v = tmp_arr[1];
+                int k = ag_pair[0];
+                int v = ag_pair[1];
                 arr_ag_bcs[k] = v;
             }
             foreach (JToken x in u_part)
             {
-                int[] tmp_arr = new int[2];
-                tmp_arr = decode_part_ag_array(x);
-                int k = tmp_arr[0];
-                int v = tmp_arr[1];
+                int[] ag_pair = new int[2];
+                ag_pair = decode_part_ag_array(x);
+                int k = ag_pair[0];
+                int v = ag_pair[1];
                 arr_ag_ucls[k] = v;
             }
 
@@ -155,20 +155,20 @@ namespace Lanvotia
         /// stored number rounded, so "5" maps to index 10. The index is not range-checked against
         /// the 13 slots.
         /// </summary>
-        public int[] decode_part_ag_array(JToken arr_j)
+        public int[] decode_part_ag_array(JToken ag_pair)
         {
             // 返回频率的idx 和 用比对映射过的值
             // 5000/2=2500 int
             // 将2500 映射到 index 10
-            string s_idx = arr_j[0].ToString();
-            string s_val = arr_j[1].ToString();
+            string s_idx = ag_pair[0].ToString();
+            string s_val = ag_pair[1].ToString();
             decimal k = Convert.ToDecimal(s_idx);
             decimal v = Convert.ToDecimal(s_val);
-            int rk = (int)Math.Round(k * 2, 0);
-            int rv = (int)Math.Round(v, 0);
+            int slot_idx = (int)Math.Round(k * 2, 0);
+            int db_val = (int)Math.Round(v, 0);
             int[] r = new int[2];
-            r[0] = rk;
-            r[1] = rv;
+            r[0] = slot_idx;
+            r[1] = db_val;
             return r;
 
         }
@@ -188,10 +188,10 @@ namespace Lanvotia
                 // dbLevel;
                 string dblevel_s = (arr[i]).ToString();
 
-                JArray tar = new JArray();
-                tar.Add(freq_s);
-                tar.Add(dblevel_s);
-                arr_all.Add(tar);
+                JArray ag_pair = new JArray();
+                ag_pair.Add(freq_s);
+                ag_pair.Add(dblevel_s);
+                arr_all.Add(ag_pair);
 
             }
 
@@ -256,7 +256,7 @@ namespace Lanvotia
             sysmem.mem_idx = -2;
             sysmem.arr_parameters = new HAParameter[1024];
 
-            this.save_paramnames();
+            this.cache_crossover_freqs();
             return 1;
         }
 
@@ -366,8 +366,8 @@ namespace Lanvotia
                 my_pm = new SoundDesigner.Samples.ProductManager();
                 string libfilename = Lanvotia.Properties.Settings.Default.libname + ".library";
                 this.my_pm.Initialize(libfilename, 0, null, SoundDesigner.Samples.Constants.Programmer);
-                SDLib.IProduct test_tmp_pt = this.my_pm.getProduct();
-                this.total_audiomemories = test_tmp_pt.Memories.Count;
+                SDLib.IProduct loaded_product = this.my_pm.getProduct();
+                this.total_audiomemories = loaded_product.Memories.Count;
                 this.disp_prod_name = this.my_pm.pd_desc;
                 this.lib_id = this.my_pm.pd_libid;
                 this.product_id = this.my_pm.pd_prodid;
@@ -444,13 +444,13 @@ namespace Lanvotia
             try
             {
                 my_pm.init_manufacturing(this.Ear);
-                Byte[] data_read = my_pm.getManufacturing().ReadManufacturerData(0, 512);
-                this.disp_serial = System.Text.Encoding.Default.GetString(data_read, 0, 32).TrimEnd('\0');
+                Byte[] scratch_data = my_pm.getManufacturing().ReadManufacturerData(0, 512);
+                this.disp_serial = System.Text.Encoding.Default.GetString(scratch_data, 0, 32).TrimEnd('\0');
 
-                int sz_agsca = Marshal.SizeOf(typeof(Scratch_ag));
-                if (data_read[33] == 0x73 && data_read[34] == 0x74 && data_read[sz_agsca + 35] == 0x73 && data_read[sz_agsca + 36] == 0x74)
+                int ag_struct_sz = Marshal.SizeOf(typeof(Scratch_ag));
+                if (scratch_data[33] == 0x73 && scratch_data[34] == 0x74 && scratch_data[ag_struct_sz + 35] == 0x73 && scratch_data[ag_struct_sz + 36] == 0x74)
                 {
-                    scratch_aginfo = Convertstruct.ByteToStructure<Scratch_ag>(data_read, 35);
+                    scratch_aginfo = Convertstruct.ByteToStructure<Scratch_ag>(scratch_data, 35);
                     for (int i = 0; i < 13; i++)
                     {
                         arr_ag_acs[i] = (sbyte)scratch_aginfo.arr_ac[i];
@@ -478,52 +478,52 @@ namespace Lanvotia
 
 
             int scratch_sz = 512;
-            Byte[] data_read = new Byte[512];
+            Byte[] scratch_data = new Byte[512];
             Byte[] arr_serial = System.Text.Encoding.Default.GetBytes(this.disp_serial);
             int serial_sz = arr_serial.Length;
             for (int i = 0; i < 32; i++)
             {
                 if (i < serial_sz)
-                    data_read[i] = arr_serial[i];
+                    scratch_data[i] = arr_serial[i];
                 else
-                    data_read[i] = 0x00;
+                    scratch_data[i] = 0x00;
             }// skip the check sum values
 
-            Scratch_ag tmp_agscra = new Scratch_ag();
-            tmp_agscra.arr_ac = new Byte[13];
-            tmp_agscra.arr_bc = new Byte[13];
-            tmp_agscra.arr_uc = new Byte[13];
+            Scratch_ag ag_struct = new Scratch_ag();
+            ag_struct.arr_ac = new Byte[13];
+            ag_struct.arr_bc = new Byte[13];
+            ag_struct.arr_uc = new Byte[13];
             for (int i = 0; i < 13; i++)
             {
                 // Each unset value of -99 becomes byte 157 through the unchecked cast. Negative dB
                 // values in general wrap the same way.
-                tmp_agscra.arr_ac[i] = (Byte)arr_ag_acs[i];
-                tmp_agscra.arr_bc[i] = (Byte)arr_ag_bcs[i];
-                tmp_agscra.arr_uc[i] = (Byte)arr_ag_ucls[i];
+                ag_struct.arr_ac[i] = (Byte)arr_ag_acs[i];
+                ag_struct.arr_bc[i] = (Byte)arr_ag_bcs[i];
+                ag_struct.arr_uc[i] = (Byte)arr_ag_ucls[i];
             }
-            var byteArray = Convertstruct.StructureToByte(tmp_agscra);
-            int sz_agsca = byteArray.Length;
+            var byteArray = Convertstruct.StructureToByte(ag_struct);
+            int ag_struct_sz = byteArray.Length;
             // This check ensures the struct and its trailing markers fit inside the 512-byte
             // block.
-            if (sz_agsca + 36 < 512)//16+3+13+13+3+13=61
+            if (ag_struct_sz + 36 < 512)//16+3+13+13+3+13=61
             {
-                data_read[33] = (byte)0x73;
-                data_read[34] = (byte)0x74;
-                for (int i = 0; i < sz_agsca; i++)
+                scratch_data[33] = (byte)0x73;
+                scratch_data[34] = (byte)0x74;
+                for (int i = 0; i < ag_struct_sz; i++)
                 {
-                    data_read[i + 35] = byteArray[i];
+                    scratch_data[i + 35] = byteArray[i];
                 }
 
 
 
-                data_read[sz_agsca + 35] = (byte)0x73;
-                data_read[sz_agsca + 36] = (byte)0x74;
+                scratch_data[ag_struct_sz + 35] = (byte)0x73;
+                scratch_data[ag_struct_sz + 36] = (byte)0x74;
             }
             try
             {
                 my_pm.init_manufacturing(this.Ear);
                 SDLib.IManufacturing _manufacturing = my_pm.getManufacturing();
-                _manufacturing.WriteManufacturerData(0, (int)512, data_read);
+                _manufacturing.WriteManufacturerData(0, (int)512, scratch_data);
 
 
             }
@@ -1066,14 +1066,14 @@ namespace Lanvotia
         /// </summary>
         public int calc_target_array_fig6()
         {
-            Fig6 tmp_window = new Fig6();
+            Fig6 prescription = new Fig6();
 
            
-            tmp_window.calc_target_array(this.arr_ag_acs);
+            prescription.calc_target_array(this.arr_ag_acs);
 
-            this.high_target = tmp_window.high_target;
-            this.mid_target = tmp_window.mid_target;
-            this.low_target = tmp_window.low_target;
+            this.high_target = prescription.high_target;
+            this.mid_target = prescription.mid_target;
+            this.low_target = prescription.low_target;
 
 
             // quick and dirty target gain parse
@@ -1147,18 +1147,18 @@ namespace Lanvotia
             // === easy wide parameter ===//
             int inputlevel = 65;
 
-            Fig6 tmp_window = new Fig6();
+            Fig6 prescription = new Fig6();
 
 
-            tmp_window.calc_target_array(this.arr_ag_acs);
+            prescription.calc_target_array(this.arr_ag_acs);
 
-            this.high_target = tmp_window.high_target;
-            this.mid_target = tmp_window.mid_target;
-            this.low_target = tmp_window.low_target;
+            this.high_target = prescription.high_target;
+            this.mid_target = prescription.mid_target;
+            this.low_target = prescription.low_target;
 
             double[] arr_target_db = this.mid_target;
 
-            arr_target_db = tmp_window.mid_target;
+            arr_target_db = prescription.mid_target;
 
 
             this.jh_auto_widebandgain("X_LIM_TargetGain_dB", 2000, arr_target_db[8], inputlevel);
@@ -1233,7 +1233,7 @@ namespace Lanvotia
         }
         /// <summary>
         /// This picks the last EQ band whose crossover is at or below freq and bisects its gain. It
-        /// relies on arr_freqparamnames ascending.
+        /// relies on arr_eqfreqs ascending.
         /// </summary>
         private void jh_autofit_eq(string param_name, double freq, double target_val, int inputlevel)
         {
@@ -1241,9 +1241,9 @@ namespace Lanvotia
             for (int i = 0; i < 48; i++)
             {
 
-                int _tmp_freq = this.arr_freqparamnames[i];
+                int crossover_freq = this.arr_eqfreqs[i];
 
-                if (_tmp_freq * 1.0 <= freq)
+                if (crossover_freq * 1.0 <= freq)
                 {
                     idx = i;
                 }
@@ -1254,7 +1254,7 @@ namespace Lanvotia
             }
             if (idx == -1)
                 return;
-            Trace.WriteLine(this.arr_freqparamnames[idx]);
+            Trace.WriteLine(this.arr_eqfreqs[idx]);
             int mem_idx = Lanvotia.MyConfig.current_memidx;
 
             param_name = "X_EQ_ChannelGain_dB[" + idx.ToString() + "]";
@@ -1283,9 +1283,9 @@ namespace Lanvotia
         {
             //only YCALE
             int no_data = 100;
-            // This is passed as the level argument of calc_graph_output, so despite its name every
+            // This is passed as the level argument of calc_graph_output, so every
             // probe reads the response at a 65 dB input.
-            int ch_idx = 65;
+            int probe_level = 65;
             //tmp_param
             int min = tmp_param.Min;
             int max = tmp_param.Max;
@@ -1303,14 +1303,14 @@ namespace Lanvotia
                 if (tmp_data[low] == no_data)
                 {
                     tmp_param.Value = low;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
 
                     tmp_data[low] = target_val - output_val;
                 }
                 if (tmp_data[high] == no_data)
                 {
                     tmp_param.Value = high;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
                     tmp_data[high] = target_val - output_val;
                 }
                 // Both ends are below target, so the search cannot cross zero. It takes the end
@@ -1335,7 +1335,7 @@ namespace Lanvotia
                 if (tmp_data[mid] == no_data)
                 {
                     tmp_param.Value = mid;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
                     tmp_data[mid] = target_val - output_val;
                 }
 
@@ -1367,7 +1367,7 @@ namespace Lanvotia
         {
             //only YCALE
             int no_data = 100;
-            int ch_idx = 65;
+            int probe_level = 65;
             //tmp_param
             int min = param_llgain.Min;
             int max = param_llgain.Max;
@@ -1386,7 +1386,7 @@ namespace Lanvotia
                 {
                     param_llgain.Value = low;
                     param_hlgain.Value = low;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
 
                     tmp_data[low] = target_val - output_val;
                 }
@@ -1395,7 +1395,7 @@ namespace Lanvotia
                 {
                     param_llgain.Value = high;
                     param_hlgain.Value = high;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
                     tmp_data[high] = target_val - output_val;
                 }
                 if (tmp_data[low] > 0 && tmp_data[high] > 0)
@@ -1420,7 +1420,7 @@ namespace Lanvotia
                 {
                     param_llgain.Value = mid;
                     param_hlgain.Value = mid;
-                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, ch_idx, freq);
+                    double output_val = calc_graph_output(Lanvotia.MyConfig.current_memidx, probe_level, freq);
                     tmp_data[mid] = target_val - output_val;
                 }
 
@@ -1454,10 +1454,10 @@ namespace Lanvotia
             for (int i = 0; i < 16; i++)
             {
 
-                int _tmp_freq = this.arr_wdrcfreqs[i];
-                if (_tmp_freq == 0)
+                int crossover_freq = this.arr_wdrcfreqs[i];
+                if (crossover_freq == 0)
                     continue;
-                if (_tmp_freq * 1.0 <= freq)
+                if (crossover_freq * 1.0 <= freq)
                 {
                     idx = i;
                 }
@@ -1507,7 +1507,7 @@ namespace Lanvotia
 
             double optimal_loss = 10000000;
 
-            long _min_lth = 0, _min_hth = 0;
+            long best_lgain = 0, best_hgain = 0;
 
             double actual_dis;
             actual_dis = hthre_val_db - lthre_val_db;
@@ -1552,8 +1552,8 @@ namespace Lanvotia
                     if (tmp_loss < optimal_loss)
                     {
                         optimal_loss = tmp_loss;
-                        _min_lth = low_gain;
-                        _min_hth = high_gain;
+                        best_lgain = low_gain;
+                        best_hgain = high_gain;
                     }
                     else
                     {
@@ -1567,8 +1567,8 @@ namespace Lanvotia
             }
 
             // assign the minimal threshold
-            param_hg.Value = (int)_min_hth;
-            param_lg.Value = (int)_min_lth;
+            param_hg.Value = (int)best_hgain;
+            param_lg.Value = (int)best_lgain;
 
         }
         
@@ -1779,13 +1779,13 @@ namespace Lanvotia
             ag_val = -1;
             if (r_idx != -1)
             {
-                double left_idx = arr_target[r_idx];
-                double right_idx = arr_target[r_idx + 1];
+                double left_target = arr_target[r_idx];
+                double right_target = arr_target[r_idx + 1];
 
                 // This is linear interpolation within the interval. For example, with targets 10
                 // at 1000 and 20 at 1500, freq 1250 gives 10 + (10/500)*250 = 15.
-                double f_k = (right_idx - left_idx) / (max_freq - min_freq);
-                ag_val = left_idx + f_k * (freq - min_freq);
+                double slope = (right_target - left_target) / (max_freq - min_freq);
+                ag_val = left_target + slope * (freq - min_freq);
             }
 
 
@@ -1877,18 +1877,18 @@ namespace Lanvotia
 
             int inputlevel = 80;
 
-            long old_hth = param_hg.Value;
+            long last_gain = param_hg.Value;
             double actual_dis;
             actual_dis = hthre_val_db - lthre_val_db;
-            int cur_hth_idx = (int)old_hth;
+            int start_gain = (int)last_gain;
 
-            for (int i = cur_hth_idx; i >= 0; i--)
+            for (int i = start_gain; i >= 0; i--)
             {
                 // This records the value in force before each step, so the value restored after
                 // the loop is the last one that passed every check.
-                old_hth = param_hg.Value;
-                bool use_ths = this.is_exceed_targetline(inputlevel, freq, ag_val);
-                if (!use_ths)
+                last_gain = param_hg.Value;
+                bool over_target = this.is_exceed_targetline(inputlevel, freq, ag_val);
+                if (!over_target)
                 {
                     break;
                 }
@@ -1921,8 +1921,8 @@ namespace Lanvotia
                     break;
             }
             // This restores the last accepted value. The value tried last may have failed a check.
-            param_hg.Value = (int)old_hth;
-            Trace.WriteLine(" CH_NUM: " + ch_num.ToString() + ",USE " + old_hth.ToString());
+            param_hg.Value = (int)last_gain;
+            Trace.WriteLine(" CH_NUM: " + ch_num.ToString() + ",USE " + last_gain.ToString());
 
 
 
@@ -1977,16 +1977,16 @@ namespace Lanvotia
 
             int inputlevel = 50;
 
-            long old_hth = param_lg.Value;
+            long last_gain = param_lg.Value;
             double actual_dis;
             actual_dis = hthre_val_db - lthre_val_db;
-            int cur_hth_idx = (int)old_hth;
+            int start_gain = (int)last_gain;
 
-            for (int i = cur_hth_idx; i >= 0; i--)
+            for (int i = start_gain; i >= 0; i--)
             {
-                old_hth = param_lg.Value;
-                bool use_ths = this.is_exceed_targetline(inputlevel, freq, ag_val);
-                if (!use_ths)
+                last_gain = param_lg.Value;
+                bool over_target = this.is_exceed_targetline(inputlevel, freq, ag_val);
+                if (!over_target)
                 {
                     break;
                 }
@@ -2013,8 +2013,8 @@ namespace Lanvotia
                 if (check_ok < 0)
                     break;
             }
-            param_lg.Value = (int)old_hth;
-            Trace.WriteLine(" CH_NUM: " + ch_num.ToString() + ",LLGAIN USE " + old_hth.ToString());
+            param_lg.Value = (int)last_gain;
+            Trace.WriteLine(" CH_NUM: " + ch_num.ToString() + ",LLGAIN USE " + last_gain.ToString());
 
 
 
@@ -2042,13 +2042,13 @@ namespace Lanvotia
         /// This caches the EQ and WDRC crossover frequencies read from parameter labels. A missing
         /// EQ parameter keeps its old value, while a missing WDRC parameter stays 0.
         /// </summary>
-        private void save_paramnames()
+        private void cache_crossover_freqs()
         {
-            int memdx = MyConfig.current_memidx;
+            int cur_memidx = MyConfig.current_memidx;
             for (int i = 0; i < 48; i++)
             {
                 string param_name = "X_EQ_CrossoverFrequency[" + i.ToString() + "]";
-                SDLib.IParameter param = this.get_parameter_ha(memdx, param_name);
+                SDLib.IParameter param = this.get_parameter_ha(cur_memidx, param_name);
                 if (param == null)
                     continue;
                 string label = MyConfig.get_paramlabel(param);
@@ -2056,7 +2056,7 @@ namespace Lanvotia
 
                 freq = Convert.ToInt32(label);
 
-                arr_freqparamnames[i] = freq;
+                arr_eqfreqs[i] = freq;
 
             }
             for (int i = 0; i < 16; i++)
@@ -2064,7 +2064,7 @@ namespace Lanvotia
                 arr_wdrcfreqs[i] = 0;
                 string param_name = "X_WDRC_CrossoverFrequency[" + i.ToString() + "]";
 
-                SDLib.IParameter param = this.get_parameter_ha(memdx, param_name);
+                SDLib.IParameter param = this.get_parameter_ha(cur_memidx, param_name);
                 if (param == null)
                     continue;
                 string label = MyConfig.get_paramlabel(param);
@@ -2108,19 +2108,19 @@ namespace Lanvotia
 
             int inputlevel = 65;
 
-            Fig6 tmp_window = new Fig6();
+            Fig6 prescription = new Fig6();
 
             //混合访问还是只访问某个耳朵的数据 前者其实意义更大 可以互相影响
             //两个设备间使用同一个 fig6 无法运行自动化适配，每次启动都会导致数值的刷新
-            tmp_window.calc_target_array(this.arr_ag_acs);
+            prescription.calc_target_array(this.arr_ag_acs);
 
-            this.high_target = tmp_window.high_target;
-            this.mid_target = tmp_window.mid_target;
-            this.low_target = tmp_window.low_target;
+            this.high_target = prescription.high_target;
+            this.mid_target = prescription.mid_target;
+            this.low_target = prescription.low_target;
 
             double[] arr_target_db = this.mid_target;
 
-            arr_target_db = tmp_window.mid_target;
+            arr_target_db = prescription.mid_target;
 
             progressHandler?.Report("步骤1...");
 
