@@ -84,21 +84,21 @@ namespace Lanvotia
             int id_freq = cb_freq.SelectedIndex;
             // 设置滑动条的范围
 
-            int dbhl_max2 = 0;
-            int dbhl_min2 = -140;
+            int amp_max = 0;
+            int amp_min = -140;
         
             int dbv_min = arr_ag_dbv[id_freq];
-            int dbhl2amp = dbhl_max2 - dbv_min;
-            int dbhl2min = dbhl_min2 - dbv_min;
+            int slider_max = amp_max - dbv_min;
+            int slider_min = amp_min - dbv_min;
 
-            dbhl2min = -10;
+            slider_min = -10;
 
-            int dbhl_init2 = Math.Max(-27 - dbv_min, dbhl2min);
+            int slider_init = Math.Max(-27 - dbv_min, slider_min);
         
 
-            slider1.Value = dbhl_init2;
-            slider1.Minimum = dbhl2min;
-            slider1.Maximum = dbhl2amp;
+            slider1.Value = slider_init;
+            slider1.Minimum = slider_min;
+            slider1.Maximum = slider_max;
             
 
         }
@@ -111,7 +111,7 @@ namespace Lanvotia
 
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void btn_playtone_Click(object sender, EventArgs e)
         {
 
             var ear = MyConfig.m_ear[earid];
