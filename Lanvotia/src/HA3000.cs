@@ -478,7 +478,7 @@ namespace Lanvotia
 
 
             int scratch_sz = 512;
-            Byte[] scratch_data = new Byte[512];
+            Byte[] scratch_data = new Byte[scratch_sz];
             Byte[] arr_serial = System.Text.Encoding.Default.GetBytes(this.disp_serial);
             int serial_sz = arr_serial.Length;
             for (int i = 0; i < 32; i++)
@@ -505,10 +505,10 @@ namespace Lanvotia
             int ag_struct_sz = byteArray.Length;
             // This check ensures the struct and its trailing markers fit inside the 512-byte
             // block.
-            if (ag_struct_sz + 36 < 512)//16+3+13+13+3+13=61
+            if (ag_struct_sz + 36 < scratch_sz)//16+3+13+13+3+13=61
             {
-                scratch_data[33] = (byte)0x73;
-                scratch_data[34] = (byte)0x74;
+                scratch_data[33] = 0x73;
+                scratch_data[34] = 0x74;
                 for (int i = 0; i < ag_struct_sz; i++)
                 {
                     scratch_data[i + 35] = byteArray[i];
@@ -516,14 +516,14 @@ namespace Lanvotia
 
 
 
-                scratch_data[ag_struct_sz + 35] = (byte)0x73;
-                scratch_data[ag_struct_sz + 36] = (byte)0x74;
+                scratch_data[ag_struct_sz + 35] = 0x73;
+                scratch_data[ag_struct_sz + 36] = 0x74;
             }
             try
             {
                 my_pm.init_manufacturing(this.Ear);
                 SDLib.IManufacturing _manufacturing = my_pm.getManufacturing();
-                _manufacturing.WriteManufacturerData(0, (int)512, scratch_data);
+                _manufacturing.WriteManufacturerData(0, scratch_sz, scratch_data);
 
 
             }
@@ -691,7 +691,7 @@ namespace Lanvotia
 
         /// <summary>
         /// This writes cached integer, list and text-list values back through save_prameter_ha.
-        /// Double and boolean parameters are skipped. The value passes through an (int) cast.
+        /// Double and boolean parameters are skipped.
         /// </summary>
         public void restoreparam_from_cache(int mem_idx)
         {
@@ -702,7 +702,7 @@ namespace Lanvotia
                     if (sysmem.arr_parameters[i] == null)
                         continue;
                     String param_name = sysmem.arr_parameters[i].name;
-                    int param_value = (int)sysmem.arr_parameters[i].param_value;
+                    int param_value = sysmem.arr_parameters[i].param_value;
                     int param_type = sysmem.arr_parameters[i].param_type;
                     SDLib.ParameterType pt = (SDLib.ParameterType)param_type;
 
@@ -722,8 +722,8 @@ namespace Lanvotia
                         continue;
 
                     String param_name = arr_mems[mem_idx].arr_parameters[i].name;
-                    int param_value = (int)arr_mems[mem_idx].arr_parameters[i].param_value;
-                    int param_type = (int)arr_mems[mem_idx].arr_parameters[i].param_type;
+                    int param_value = arr_mems[mem_idx].arr_parameters[i].param_value;
+                    int param_type = arr_mems[mem_idx].arr_parameters[i].param_type;
 
                     SDLib.ParameterType pt = (SDLib.ParameterType)param_type;
 
@@ -1243,7 +1243,7 @@ namespace Lanvotia
 
                 int crossover_freq = this.arr_eqfreqs[i];
 
-                if (crossover_freq * 1.0 <= freq)
+                if (crossover_freq <= freq)
                 {
                     idx = i;
                 }
@@ -1457,7 +1457,7 @@ namespace Lanvotia
                 int crossover_freq = this.arr_wdrcfreqs[i];
                 if (crossover_freq == 0)
                     continue;
-                if (crossover_freq * 1.0 <= freq)
+                if (crossover_freq <= freq)
                 {
                     idx = i;
                 }
@@ -2030,7 +2030,7 @@ namespace Lanvotia
             double dbout = 0;
             double delta = 0;
             dbout = this.calc_graph_output(MyConfig.current_memidx, inputlevel, tmp_freq);
-            delta = ag_val + (double)inputlevel - dbout;
+            delta = ag_val + inputlevel - dbout;
             if (delta > 0)
                 return false;
             else
