@@ -123,8 +123,7 @@ namespace Lanvotia
             JToken u_part = jdata[2];
             foreach (JToken x in a_part)
             {
-                int[] ag_pair = new int[2];
-                ag_pair = decode_part_ag_array(x);
+                int[] ag_pair = decode_part_ag_array(x);
 
                 int k = ag_pair[0];
                 int v = ag_pair[1];
@@ -132,8 +131,7 @@ namespace Lanvotia
             }
             foreach (JToken x in b_part)
             {
-                int[] ag_pair = new int[2];
-                ag_pair = decode_part_ag_array(x);
+                int[] ag_pair = decode_part_ag_array(x);
 
                 int k = ag_pair[0];
                 int v = ag_pair[1];
@@ -141,8 +139,7 @@ namespace Lanvotia
             }
             foreach (JToken x in u_part)
             {
-                int[] ag_pair = new int[2];
-                ag_pair = decode_part_ag_array(x);
+                int[] ag_pair = decode_part_ag_array(x);
                 int k = ag_pair[0];
                 int v = ag_pair[1];
                 arr_ag_ucls[k] = v;
@@ -1158,8 +1155,6 @@ namespace Lanvotia
 
             double[] arr_target_db = this.mid_target;
 
-            arr_target_db = prescription.mid_target;
-
 
             this.jh_auto_widebandgain("X_LIM_TargetGain_dB", 2000, arr_target_db[8], inputlevel);
 
@@ -1601,7 +1596,6 @@ namespace Lanvotia
 
 
             // 65dB
-            dbout = 0;
             inputlevel = 65;
             dbout = calc_graph_output(mem_idx, inputlevel, tmp_freq);
             delta_ll = mid_target[freq_idx] + inputlevel - dbout;
@@ -1613,7 +1607,6 @@ namespace Lanvotia
 
             // 80dB
 
-            dbout = 0;
             inputlevel = 80;
             dbout = calc_graph_output(mem_idx, inputlevel, tmp_freq);
             delta_ll = high_target[freq_idx] + inputlevel - dbout;
@@ -1642,15 +1635,12 @@ namespace Lanvotia
 
             int delta = 1;
 
-            inputlevel = 50;
-
             // now calc only one @ag_val
 
             double delta_ll = 0;
 
 
             // 65dB
-            dbout = 0;
             inputlevel = 65;
             dbout = calc_graph_output(mem_idx: Lanvotia.MyConfig.current_memidx, level: inputlevel, freq: tmp_freq);
             delta_ll = ag_val + inputlevel - dbout;
@@ -2119,8 +2109,6 @@ namespace Lanvotia
             this.low_target = prescription.low_target;
 
             double[] arr_target_db = this.mid_target;
-
-            arr_target_db = prescription.mid_target;
 
             progressHandler?.Report("步骤1...");
 
