@@ -116,7 +116,6 @@ namespace Lanvotia
             this.init_ag_arr();
 
             JArray jdata = JArray.Parse(str);
-            int count = jdata.Count;
             // ac bc uc
             JToken a_part = jdata[0];
             JToken b_part = jdata[1];
@@ -581,8 +580,6 @@ namespace Lanvotia
                     if (pt == SDLib.ParameterType.List)
                     {
                         SDLib.IIndexedList tmp_list = tmp_param.ListValues;
-                        int tmp_list_ct = tmp_list.Count;
-
                         int tmp_list_k = 0;
                         foreach (var item in tmp_list)
                         {
@@ -593,8 +590,6 @@ namespace Lanvotia
                     if (pt == SDLib.ParameterType.TextList)
                     {
                         SDLib.IIndexedTextList tmp_list = tmp_param.TextListValues;
-                        int tmp_list_ct = tmp_list.Count;
-
                         int tmp_list_k = 0;
                         foreach (var item in tmp_list)
                         {
@@ -610,7 +605,6 @@ namespace Lanvotia
             }
             // save the sys param
             {
-                bool isdbg = true;
                 SDLib.IParameterList mem_parameters = my_pm.get_ParameterList(-2);
                 // 逐个參数解析
                 IEnumerator enume = mem_parameters.GetEnumerator();
@@ -647,8 +641,6 @@ namespace Lanvotia
                     if (pt == SDLib.ParameterType.List)
                     {
                         SDLib.IIndexedList tmp_list = tmp_param.ListValues;
-                        int tmp_list_ct = tmp_list.Count;
-
                         int tmp_list_k = 0;
                         foreach (var item in tmp_list)
                         {
@@ -663,8 +655,6 @@ namespace Lanvotia
                     if (pt == SDLib.ParameterType.TextList)
                     {
                         SDLib.IIndexedTextList tmp_list = tmp_param.TextListValues;
-                        int tmp_list_ct = tmp_list.Count;
-
                         int tmp_list_k = 0;
                         foreach (var item in tmp_list)
                         {
@@ -971,7 +961,6 @@ namespace Lanvotia
             int[] arr_levels = new int[4] { 50, 65, 80, 90 };
             for (int k = 0; k < 4; k++)
             {
-                List<double> levels = new List<double>();
                 resultGain = my_pm.GetGraphData(gid, frequencies, 64, arr_levels[k]);
                 string out_freqs = string.Join("|", resultGain);
                 arr_frgraphs[k] = out_freqs;
@@ -1012,7 +1001,6 @@ namespace Lanvotia
 
             for (int k = 0; k < 4; k++)
             {
-                List<double> levels = new List<double>();
                 resultGain = my_pm.GetGraphData(gid, frequencies, 64, arr_levels[k]);
                 string out_freqs = string.Join("|", resultGain);
                 arr_noisegraphs[k] = out_freqs;
@@ -1042,7 +1030,6 @@ namespace Lanvotia
 
             for (int k = 0; k < 4; k++)
             {
-                List<double> levels = new List<double>();
                 try
                 {
                     resultGain = my_pm.GetGraphData(gid, frequencies, 64, arr_levels[k]);
@@ -1139,8 +1126,6 @@ namespace Lanvotia
                 6.2 find the matrix position with the maximal
              * */
 
-            int[] arr_base_freqs = new int[13] { 125, 187, 250, 375, 500, 750, 1000, 1500, 2000, 3000, 4000, 6000, 8000 };
-
             // === easy wide parameter ===//
             int inputlevel = 65;
 
@@ -1158,8 +1143,6 @@ namespace Lanvotia
 
             this.jh_auto_widebandgain("X_LIM_TargetGain_dB", 2000, arr_target_db[8], inputlevel);
 
-
-            int mem_idx = Lanvotia.MyConfig.current_memidx;
             //畸retry wdrc param
             for (int rep = 0; rep < 3; rep++)
             {
@@ -1202,10 +1185,7 @@ namespace Lanvotia
         /// </summary>
         private void jh_auto_widebandgain(string param_name, double freq, double target_val, int inputlevel)
         {
-            bool isdbg = false;
             // 保持原来的LIM target gain不因修改导致 全局响度变化 导致音量过大
-            double old_lim_outgain, new_lim_outgain;
-            short outgain;
 
             int mem_idx = 0;
 
@@ -1216,8 +1196,6 @@ namespace Lanvotia
                 return;
             }
 
-
-            int lim_target_base = tmp_param.Value;
 
             jh_bi_autofit_eq(tmp_param, target_val + inputlevel, freq);
 
@@ -1259,8 +1237,6 @@ namespace Lanvotia
                 MainWindow.pTopWindow.update_statusbar(2, "没有这个参数:" + param_name);
                 return;
             }
-
-            int val = tmp_param.Value;
 
             jh_bi_autofit_eq(tmp_param, target_val + inputlevel, freq);
 
@@ -1575,7 +1551,6 @@ namespace Lanvotia
         /// </summary>
         private double calc_freq_loss(double tmp_freq, int freq_idx)
         {
-            int total = 0;
             double loss = 0;
             int inputlevel;
 
@@ -1592,7 +1567,6 @@ namespace Lanvotia
             double delta_ll = low_target[freq_idx] + inputlevel - dbout;
             delta = (delta_ll > 0) ? 1 : 1;
             loss += (delta * Math.Abs(delta_ll));
-            double delta_ll_s = delta_ll;
 
 
             // 65dB
@@ -1603,8 +1577,6 @@ namespace Lanvotia
             delta = (delta_ll > 0) ? 1 : 2;
             loss += (delta * Math.Abs(delta_ll));
 
-            double delta_ml_s = delta_ll;
-
             // 80dB
 
             inputlevel = 80;
@@ -1612,8 +1584,6 @@ namespace Lanvotia
             delta_ll = high_target[freq_idx] + inputlevel - dbout;
             delta = (delta_ll > 0) ? 1 : 2;
             loss += (delta * Math.Abs(delta_ll));
-
-            double delta_hl_s = delta_ll;
 
             return loss;
 
@@ -1627,7 +1597,6 @@ namespace Lanvotia
         /// </summary>
         private double calc_freq_loss_v4(double tmp_freq, double ag_val)
         {
-            int total = 0;
             double loss = 0;
             int inputlevel;
 
@@ -1647,8 +1616,6 @@ namespace Lanvotia
 
             delta = (delta_ll > 0) ? 1 : 2;
             loss += (delta * Math.Abs(delta_ll));
-
-            double delta_ml_s = delta_ll;
 
             return loss;
 
@@ -2094,8 +2061,6 @@ namespace Lanvotia
                 6.2 find the matrix position with the maximal
              * */
 
-            int[] arr_base_freqs = new int[13] { 125, 187, 250, 375, 500, 750, 1000, 1500, 2000, 3000, 4000, 6000, 8000 };
-
             int inputlevel = 65;
 
             Fig6 prescription = new Fig6();
@@ -2114,8 +2079,6 @@ namespace Lanvotia
 
             this.jh_auto_widebandgain("X_LIM_TargetGain_dB", 2000, arr_target_db[8], inputlevel);
 
-
-            int mem_idx = Lanvotia.MyConfig.current_memidx;
 
             progressHandler?.Report("步骤2...");
             //畸retry wdrc param
