@@ -48,7 +48,6 @@ namespace Lanvotia
         {
 
             ParameterType partype = param.Type;
-            string param_units = param.Units;
 
             int param_val = param.Value;
 
@@ -107,18 +106,16 @@ namespace Lanvotia
         /// </summary>
         public static void init_fittingdb()
         {
-            SQLiteConnection conn = null;
             string connstr = "Data Source =" + Environment.CurrentDirectory + "/fitting_v3.db";
-            conn = new SQLiteConnection(connstr);
+            SQLiteConnection conn = new SQLiteConnection(connstr);
             conn.Open();
             conn.Close();
         }
 
         public static void init_customerdb()
         {
-            SQLiteConnection conn = null;
             string connstr = "Data Source =" + Environment.CurrentDirectory + "/fitting_customers_v3.db";
-            conn = new SQLiteConnection(connstr);
+            SQLiteConnection conn = new SQLiteConnection(connstr);
             conn.Open();
             conn.Close();
         }
@@ -135,8 +132,7 @@ namespace Lanvotia
             
             if (the_param != null)
             {
-                string fillstr = "";
-                fillstr = get_paramlabel(the_param);
+                string fillstr = get_paramlabel(the_param);
                 sliderctl.Text = fillstr + " " + the_param.Units;
 
                 sliderctl.Minimum = the_param.Min;
@@ -183,8 +179,7 @@ namespace Lanvotia
             if (the_param != null)
             {
                 Trace.WriteLine("L138:" + the_param.Name+" :"+the_param.Value.ToString());
-                string fillstr = "";
-                fillstr = get_paramlabel(the_param);
+                string fillstr = get_paramlabel(the_param);
 
                 ParameterType partype = the_param.Type;
                 string param_units = the_param.Units;
@@ -258,8 +253,7 @@ namespace Lanvotia
             if (the_param != null)
             {
                 Trace.WriteLine("L138:" + the_param.Name + " :" + the_param.Value.ToString());
-                string fillstr = "";
-                fillstr = get_paramlabel(the_param);
+                string fillstr = get_paramlabel(the_param);
 
                 ParameterType partype = the_param.Type;
                 string param_units = the_param.Units;
@@ -351,12 +345,11 @@ namespace Lanvotia
                 the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineDashStyle = ChartDashStyle.Dot;
 
                 the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Clear();
-                CustomLabel temp_label = new CustomLabel();
                 for (int i = 0; i < 7; i++)
                 {
                     // Only the even entries 0, 2, ..., 12 of arr_ag_freqs label the primary axis,
                     // one label per unit from 0 to 6. This needs at least 13 entries.
-                    temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = Convert.ToDouble(i) - 0.5, ToPosition = Convert.ToDouble(i) + 0.5 };
+                    CustomLabel temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = i - 0.5, ToPosition = i + 0.5 };
                     the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Add(temp_label);
                 }
 
@@ -394,7 +387,6 @@ namespace Lanvotia
                 }
 
                 string[] target_names = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
-                int[] xaxesb = new int[] { 125,187,250,375,500,750,1000,1500,2000, 3000,4000, 6000, 8000 };
 
                 //target data from target panel
                 the_ear.calc_target_array_fig6();
@@ -530,10 +522,9 @@ namespace Lanvotia
             the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineDashStyle = ChartDashStyle.Dot;
 
             the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Clear();
-            CustomLabel temp_label = new CustomLabel();
             for (int i = 0; i < 7; i++)
             {
-                temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = Convert.ToDouble(i) - 0.5, ToPosition = Convert.ToDouble(i) + 0.5 };
+                CustomLabel temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = i - 0.5, ToPosition = i + 0.5 };
                 the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Add(temp_label);
             }
 
@@ -571,7 +562,6 @@ namespace Lanvotia
             }
 
             string[] target_names = new string[] { "50 dB目标曲线", "65 dB目标曲线", "80 dB目标曲线" };
-            int[] xaxesb = new int[] { 125, 187, 250, 375, 500, 750, 1000, 1500, 2000, 3000, 4000, 6000, 8000 };
 
             //target data from target panel
             the_ear.calc_target_array_fig6();
@@ -659,10 +649,9 @@ namespace Lanvotia
             the_chart.ChartAreas["ChartArea1"].AxisY.MajorGrid.LineDashStyle = ChartDashStyle.Dot;
 
             the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Clear();
-            CustomLabel temp_label = new CustomLabel();
             for (int i = 0; i < 7; i++)
             {
-                temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = Convert.ToDouble(i) - 0.5, ToPosition = Convert.ToDouble(i) + 0.5 };
+                CustomLabel temp_label = new CustomLabel { Text = ag_freqs[i * 2], FromPosition = i - 0.5, ToPosition = i + 0.5 };
                 the_chart.ChartAreas["ChartArea1"].AxisX.CustomLabels.Add(temp_label);
             }
 
