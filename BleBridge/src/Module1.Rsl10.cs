@@ -474,8 +474,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static ResolveEventHandlerRoot* SetResolveHandler(ResolveEventHandlerRoot* a, ResolveEventHandler t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -513,8 +513,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static ManagerHelperRoot* SetHelper(ManagerHelperRoot* a, ManagerHelper t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -552,8 +552,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static CentralRoot* SetCentral(CentralRoot* a, global::Arendi.BleLibrary.Local.ICentral t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -584,8 +584,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static PeripheralDiscoveredHandlerRoot* SetDiscoveredHandler(PeripheralDiscoveredHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Local.PeripheralDiscoveredEventArgs> t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -631,8 +631,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static DataLengthChangedHandlerRoot* SetDataLengthHandler(DataLengthChangedHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Remote.DataLengthChangedEventArgs> t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -663,8 +663,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static AttMtuChangedHandlerRoot* SetAttMtuHandler(AttMtuChangedHandlerRoot* a, EventHandler<global::Arendi.BleLibrary.Remote.AttMtuChangedEventArgs> t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -711,8 +711,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static CharacteristicCallBackListRoot* SetCallbackList(CharacteristicCallBackListRoot* a, List<CharacteristicCallBack> t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -736,8 +736,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static BondManagerRoot* SetBondManager(BondManagerRoot* a, global::Arendi.BleLibrary.Local.IBondManager t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -775,8 +775,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static PeripheralRoot* SetPeripheral(PeripheralRoot* a, global::Arendi.BleLibrary.Remote.IPeripheral t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
@@ -807,8 +807,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static StringRoot* SetString(StringRoot* a, string t)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
-        gCHandle.Target = t;
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)a));
+        gcHandle.Target = t;
         return a;
     }
 
