@@ -290,7 +290,7 @@ internal partial class Module1
             sharedRsl10Manager = manager;
             if (!IsInitialized(manager))
             {
-                if (sharedRsl10Manager != null)
+                if (manager != null)
                 {
                     ManagerDestroy(manager);
                     delete(manager, 32u);
